@@ -1,0 +1,7 @@
+namespace SNMPToEWS.EwsServe
+{
+    public class DoSomethingResponse
+    {
+        public string ResponseMessage { get; set; }
+    }
+}
