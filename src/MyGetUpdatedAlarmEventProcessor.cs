@@ -37,16 +37,17 @@ namespace BRARETIA.SNMPToEWS
             try
             {
                 var names = GetFriendlyNames() ?? new FriendlyNames();
-                // These persist across iterations, and only a device match sets Priority and
-                // AlarmType. An unmatched source therefore keeps the values of the last matched
-                // one.
                 string ServerIP = "";
                 string ServerName = "NA";
-                string Priority = "100";
-                string AlarmType = "SNMPTrapAlarm";
+                string Priority;
+                string AlarmType;
                 // SET SOURCE AND DEFAULT SOURCE IP
                 foreach (var alarm in AlarmList)
                 {
+                    // Each alarm starts from the defaults; only a device match sets Priority and
+                    // AlarmType.
+                    Priority = "100";
+                    AlarmType = "SNMPTrapAlarm";
                     // WRITE TO DATABASE
                     newInstance.WriteSNMPAlarm(alarm);
                     // IF THERE IS A DEFINED SOURCE, USE THAT

@@ -107,7 +107,7 @@ namespace BRARETIA.SNMPToEWS
                             AuthMode = doids.AuthModeString,
                             PrivMode = doids.PrivModeString,
                             Community = doids.Community,
-                            FriendlyName = doids.DeviceFriendlyName,
+                            FriendlyName = doids.FriendlyName,
                             DeviceFriendlyName = doids.DeviceFriendlyName,
                         });
                         SERVERS.Add(drow.IP);

@@ -278,17 +278,14 @@ namespace BRARETIA.SNMPToEWS
                      alarmEvent = EwsServerAdaptor.AlarmEventTypes.FirstOrDefault(x => x.Name == "Offline System");
                 }
 
-                // The lookup uses "online System" but the type is created as "Online System". The
-                // comparison is case-sensitive, so this lookup and the one after creation compare
-                // against a different name than the one added.
-                var alarmEventR = EwsServerAdaptor.AlarmEventTypes.FirstOrDefault(x => x.Name == "online System");
+                var alarmEventR = EwsServerAdaptor.AlarmEventTypes.FirstOrDefault(x => x.Name == "Online System");
 
                 if (alarmEventR == null)
                 {
 
                     EwsServerAdaptor.AddAlarmEventType("Online System", "SNMP Comms Restored");
 
-                    alarmEventR = EwsServerAdaptor.AlarmEventTypes.FirstOrDefault(x => x.Name == "online System");
+                    alarmEventR = EwsServerAdaptor.AlarmEventTypes.FirstOrDefault(x => x.Name == "Online System");
                 }
 
 
@@ -490,6 +487,8 @@ namespace BRARETIA.SNMPToEWS
                         doids.PrivMode = SNMPPolling.PrivMode(oid.PrivMode);
                         doids.PrivModeString = oid.PrivMode;
                         doids.User = oid.User;
+                        doids.FriendlyName = oid.FriendlyName;
+                        doids.DeviceFriendlyName = oid.DeviceFriendlyName;
 
                         dev.OIDS.Add(doids);
 

@@ -10,8 +10,10 @@ namespace BRARETIA.SNMPToEWS.EwsServe
     /// <summary>
     /// Adds DoSomething to the standard contract, using XML serialisation with fault support.
     /// </summary>
+    [ServiceContract]
     public interface INewDataExchange : IDataExchange
     {
+        [OperationContract]
         [XmlSerializerFormat(SupportFaults = true)]
         DoSomethingResponse DoSomething();
     }

@@ -15,6 +15,7 @@ using System.ServiceModel;
 using Ews.Server.Contract.Processor;
 using Mongoose.Common;
 using System.Security.Cryptography;
+using Oid = SnmpSharpNet.Oid;
 
 namespace BRARETIA.SNMPToEWS.EwsServe
 {

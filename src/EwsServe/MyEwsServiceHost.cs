@@ -17,9 +17,8 @@ namespace BRARETIA.SNMPToEWS.EwsServe
         /// </summary>
         protected override void ProvisionEndpoint()
         {
-            // Only the standard IDataExchange contract is exposed, so DoSomething is not reachable
-            // through this endpoint.
-            AddServiceEndpoint(typeof(IDataExchange), CreateBinding(IsHttps), ServerAddress);
+            // The extended contract carries the standard IDataExchange operations and DoSomething.
+            AddServiceEndpoint(typeof(INewDataExchange), CreateBinding(IsHttps), ServerAddress);
         }
 
         /// <summary>
