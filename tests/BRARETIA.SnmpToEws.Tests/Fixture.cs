@@ -101,8 +101,11 @@ namespace BRARETIA.SnmpToEws.Tests
 
         public static Process StartSnmpd(params string[] addresses)
         {
-            var snmpd = Process.Start(new ProcessStartInfo("/usr/sbin/snmpd", $"-f -Lf /dev/null -C -c {Example}/snmpd.conf " + string.Join(",", addresses.Select(a => $"udp:{a}:161")))
-                { UseShellExecute = false });
+            var start = new ProcessStartInfo("/usr/sbin/snmpd", $"-f -Lf /dev/null -C -c {Example}/snmpd.conf " + string.Join(",", addresses.Select(a => $"udp:{a}:161")))
+                { UseShellExecute = false };
+            start.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "snmpd-" + Guid.NewGuid().ToString("N"))).FullName;
+            start.EnvironmentVariables["MIBS"] = "";
+            var snmpd = Process.Start(start);
             Thread.Sleep(1500);
             return snmpd;
         }
