@@ -167,8 +167,9 @@ namespace Mongoose.Ews.Server.Data
         public void StartServer()
         {
             if (Server.Host != null) return;
-            var folder = Path.GetDirectoryName(typeof(EwsServerDataAdapter).Assembly.Location);
-            var type = Assembly.LoadFrom(Path.Combine(folder, Server.AssemblyFile)).GetType(Server.ServiceHostTypeName, true);
+            var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == Path.GetFileNameWithoutExtension(Server.AssemblyFile))
+                ?? Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Server.AssemblyFile));
+            var type = assembly.GetType(Server.ServiceHostTypeName, true);
             var host = (EwsServiceHost)Activator.CreateInstance(type, Server);
             host.Open();
             Server.Host = host;

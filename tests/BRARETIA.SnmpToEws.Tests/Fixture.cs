@@ -27,7 +27,7 @@ namespace BRARETIA.SnmpToEws.Tests
         public const int TrapPort = 16202;
         public static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../example"));
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "snmptoews-" + Guid.NewGuid().ToString("N"));
-        public readonly SqlServerStandIn.TdsServer Sql = new SqlServerStandIn.TdsServer(IPAddress.Loopback, 14330);
+        public readonly SqlServerStandIn.TdsServer Sql = SqlServerStandIn.TdsServer.Start(14330);
         readonly Process snmpd;
         public SnmpManagementProcessor Processor;
         public List<Prompt> FirstPrompts;
@@ -41,7 +41,6 @@ namespace BRARETIA.SnmpToEws.Tests
         {
             Directory.CreateDirectory(Folder);
             snmpd = StartSnmpd("127.0.0.1", "127.0.0.2", "127.0.0.3");
-            Sql.Start();
             foreach (var csv in Directory.GetFiles(Example, "*.csv")) File.Copy(csv, Path.Combine(Folder, Path.GetFileName(csv)));
             MongooseObjectFactory.Current.SetInstance<IProcessorValueDataSource>(new FileProcessorValueDataSource(Path.Combine(Folder, "values.json")));
 
@@ -124,7 +123,7 @@ namespace BRARETIA.SnmpToEws.Tests
             using (var client = new WebClient())
             {
                 client.Headers["Content-Type"] = "text/xml; charset=utf-8";
-                client.Headers["SOAPAction"] = $"\"{ns}/{contract}/{operation}\"";
+                client.Headers["SOAPAction"] = $"\"{ns.TrimEnd('/')}/{contract}/{operation}\"";
                 var answer = client.UploadString(Endpoint, $"<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><{operation} xmlns=\"{ns}\">{body}</{operation}></s:Body></s:Envelope>");
                 return XDocument.Parse(answer).Root.Elements().Last();
             }
@@ -140,7 +139,7 @@ namespace BRARETIA.SnmpToEws.Tests
         {
             Stop();
             Sql.Stop();
-            snmpd.Kill();
+            if (!snmpd.HasExited) snmpd.Kill();
             Directory.Delete(Folder, true);
         }
     }

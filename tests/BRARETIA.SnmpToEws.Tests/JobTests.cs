@@ -164,11 +164,12 @@ namespace BRARETIA.SnmpToEws.Tests
         [Fact]
         public void AlarmHistory_CreatedAtStart_OldRowsDeleted()
         {
+            Assert.All(new[] { "SNMPAlarm", "EWSAlarm", "SetSNMPAlarm", "SetEWSAlarm", "DeleteOldSNMPAlarms", "DeleteOldEwsAlarms" }, name => Assert.True(f.Sql.Exists("SNMPAlarmDB", name)));
             var database = new SetDatabase { ConnectionString = f.Processor.ConnectionString.Replace("master", "SNMPAlarmDB") };
             database.WriteSNMPAlarm(new SNMPAlarm { OID = "old", Source = "127.0.0.1", AlarmText = "old", TimeOccurence = DateTime.Now.AddDays(-400) });
             database.WriteSNMPAlarm(new SNMPAlarm { OID = "new", Source = "127.0.0.1", AlarmText = "new", TimeOccurence = DateTime.Now.AddDays(-300) });
-            database.WriteEWSAlarm(new AlarmEventsType { SourceName = "history", Message = "old", State = "1", Acknowledgeable = "1", Priority = "1", TimeStampOccurrence = DateTime.Now.AddDays(-400) });
-            database.WriteEWSAlarm(new AlarmEventsType { SourceName = "history", Message = "new", State = "1", Acknowledgeable = "1", Priority = "1", TimeStampOccurrence = DateTime.Now.AddDays(-300) });
+            database.WriteEWSAlarm(new AlarmEventsType { SourceName = "history", Message = "old", State = "1", Acknowledgeable = "1", Priority = "1", Type = "t", TimeStampOccurrence = DateTime.Now.AddDays(-400), TimeStampTransition = DateTime.Now });
+            database.WriteEWSAlarm(new AlarmEventsType { SourceName = "history", Message = "new", State = "1", Acknowledgeable = "1", Priority = "1", Type = "t", TimeStampOccurrence = DateTime.Now.AddDays(-300), TimeStampTransition = DateTime.Now });
 
             f.Processor.InitaliseExternalDb();
             Assert.Equal(new[] { "new" }, Rows("SNMPAlarm").Where(r => (string)r["SourceIP"] == "127.0.0.1" && new[] { "old", "new" }.Contains((string)r["OID"])).Select(r => (string)r["AlarmText"]));

@@ -63,10 +63,8 @@ namespace BRARETIA.SnmpToEws.Tests
         [Fact]
         public void AuthAndPrivModeNames_MapCaseInsensitively_UnknownIsNone()
         {
-            Assert.Equal(new[] { AuthenticationDigests.MD5, AuthenticationDigests.SHA1, AuthenticationDigests.None },
-                new[] { "md5", "SHA1", "SHA" }.Select(SNMPPolling.authMode));
-            Assert.Equal(new[] { PrivacyProtocols.DES, PrivacyProtocols.AES128, PrivacyProtocols.AES192, PrivacyProtocols.AES256, PrivacyProtocols.TripleDES, PrivacyProtocols.None },
-                new[] { "DES", "aes128", "AES192", "Aes256", "TripleDES", "AES" }.Select(SNMPPolling.PrivMode));
+            Assert.Equal("MD5,SHA1,None", string.Join(",", new[] { "md5", "SHA1", "SHA" }.Select(SNMPPolling.authMode)));
+            Assert.Equal("DES,AES128,AES192,AES256,TripleDES,None", string.Join(",", new[] { "DES", "aes128", "AES192", "Aes256", "TripleDES", "AES" }.Select(SNMPPolling.PrivMode)));
         }
 
         static SourceDevice Device(string user, string level, string auth = "", string priv = "") =>
