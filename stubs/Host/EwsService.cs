@@ -38,8 +38,9 @@ namespace Ews.Server.Contract
     public class GetValuesResponse1 { public List<ValueTypeStateful> GetValuesItems { get; set; } public List<ResultType> GetValuesErrorResults { get; set; } }
     public class SetValuesRequest1 { public List<ValueTypeStateless> SetValuesItems { get; set; } }
     public class SetValuesResponse1 { public List<ResultType> SetValuesResults { get; set; } }
-    public class GetAlarmEventsResponse1 { public List<AlarmEventsType> AlarmEvents { get; set; } public bool MoreDataAvailable { get; set; } }
-    public class GetUpdatedAlarmEventsResponse1 { public List<AlarmEventsType> AlarmEvents { get; set; } public bool MoreDataAvailable { get; set; } }
+    public abstract class AlarmEventsResponse { public List<AlarmEventsType> AlarmEvents { get; set; } public bool MoreDataAvailable { get; set; } }
+    public class GetAlarmEventsResponse1 : AlarmEventsResponse { }
+    public class GetUpdatedAlarmEventsResponse1 : AlarmEventsResponse { }
     public class AcknowledgeAlarmEventsRequest { public List<string> AcknowledgeAlarmEventsIds { get; set; } }
     public class AcknowledgeAlarmEventsRequest1 { public AcknowledgeAlarmEventsRequest AcknowledgeAlarmEventsRequest { get; set; } }
     public class AcknowledgeAlarmEventsResponse1 { public List<ResultType> AcknowledgeAlarmEventsResults { get; set; } }
@@ -97,41 +98,27 @@ namespace Ews.Server.Contract.Processor
         }
     }
 
-    public abstract class GetAlarmEventsProcessor<T> : EwsProcessor
+    /// <summary>Builds a page of alarm events and hands it to PushDataOntoResponse, which puts it on the response.</summary>
+    public abstract class AlarmEventsProcessor<TResponse> : EwsProcessor where TResponse : AlarmEventsResponse, new()
     {
         protected abstract List<AlarmEventsType> ReadPage();
 
-        public GetAlarmEventsResponse1 ProcessRequest()
+        public TResponse ProcessRequest()
         {
-            var response = new GetAlarmEventsResponse1();
+            var response = new TResponse();
             PushDataOntoResponse(response, ReadPage(), false, 0, true);
             return response;
         }
 
-        protected virtual void PushDataOntoResponse(GetAlarmEventsResponse1 response, List<AlarmEventsType> pageOfData, bool moreDataAvailable, int nextPage, bool isLastPage)
+        protected virtual void PushDataOntoResponse(TResponse response, List<AlarmEventsType> pageOfData, bool moreDataAvailable, int nextPage, bool isLastPage)
         {
             response.AlarmEvents = pageOfData.ToList();
             response.MoreDataAvailable = moreDataAvailable;
         }
     }
 
-    public abstract class GetUpdatedAlarmEventsProcessor<T> : EwsProcessor
-    {
-        protected abstract List<AlarmEventsType> ReadPage();
-
-        public GetUpdatedAlarmEventsResponse1 ProcessRequest()
-        {
-            var response = new GetUpdatedAlarmEventsResponse1();
-            PushDataOntoResponse(response, ReadPage(), false, 0, true);
-            return response;
-        }
-
-        protected virtual void PushDataOntoResponse(GetUpdatedAlarmEventsResponse1 response, List<AlarmEventsType> pageOfData, bool moreDataAvailable, int nextPage, bool isLastPage)
-        {
-            response.AlarmEvents = pageOfData.ToList();
-            response.MoreDataAvailable = moreDataAvailable;
-        }
-    }
+    public abstract class GetAlarmEventsProcessor<T> : AlarmEventsProcessor<GetAlarmEventsResponse1> { }
+    public abstract class GetUpdatedAlarmEventsProcessor<T> : AlarmEventsProcessor<GetUpdatedAlarmEventsResponse1> { }
 
     public abstract class AcknowledgeAlarmEventsProcessor : EwsProcessor
     {

@@ -35,7 +35,7 @@ sealed class Database
     public Dictionary<string, Proc> Procs = new Dictionary<string, Proc>(StringComparer.OrdinalIgnoreCase);
 }
 struct Tok { public char K; public string S; public int Line; } // K: i word, b [quoted], v @var, n number, s 'string', o operator, \0 end
-sealed class Session { public string Db, LoginDb; public bool NoCount; public int PacketSize = 4096; public TokenWriter Out; }
+sealed class Session { public string Db, LoginDb; public int PacketSize = 4096; public TokenWriter Out; }
 
 sealed class Engine
 {
@@ -79,9 +79,7 @@ sealed class Engine
         }
         foreach (var pp in p.Params.Where(x => !vars.ContainsKey(x.Name)))
             throw Err(201, 16, 4, $"Procedure or function '{p.Name}' expects parameter '{pp.Name}', which was not supplied.");
-        bool nocount = s.NoCount;
-        try { new Exec(this, s, p.Toks) { P = p.Body, Ctx = d, Vars = vars, ProcName = p.Name }.Run(true); }
-        finally { s.NoCount = nocount; }
+        new Exec(this, s, p.Toks) { P = p.Body, Ctx = d, Vars = vars, ProcName = p.Name }.Run(true);
     }
 
     // ---- values: string (varchar), int, DateTime, null; conversions as SQL Server does them
@@ -112,8 +110,8 @@ sealed class Engine
     internal static DateTime ToDate(object v)
     {
         if (v is DateTime d) return d;
-        if (v is int i) return new DateTime(1900, 1, 1).AddDays(i);
-        var s = ((string)v).Trim();
+        if (!(v is string s)) throw Err(257, 16, 3, "Implicit conversion from data type int to datetime is not allowed. Use the CONVERT function to run this query.");
+        s = s.Trim();
         if (s.Length == 0) return new DateTime(1900, 1, 1);
         if (!DateTime.TryParseExact(s, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
             throw Err(241, 16, 1, "Conversion failed when converting date and/or time from character string.");
@@ -135,10 +133,7 @@ sealed class Engine
     internal static object Arith(object a, object b, bool plus)
     {
         if (a == null || b == null) return null;
-        if (plus && a is string sa && b is string sb) return sa + sb;
-        if (a is DateTime || b is DateTime) return a is DateTime d ? d.AddDays(plus ? ToInt(b) : -ToInt(b)) : ToDate(b).AddDays(ToInt(a));
-        long r = plus ? (long)ToInt(a) + ToInt(b) : (long)ToInt(a) - ToInt(b);
-        return ToInt(r);
+        return ToInt(plus ? (long)ToInt(a) + ToInt(b) : (long)ToInt(a) - ToInt(b));
     }
 
     internal static List<Tok> Lex(string s)
@@ -152,14 +147,9 @@ sealed class Engine
             if (i >= s.Length) break;
             char c = s[i]; int st = i;
             if (c == '-' && At(i + 1) == '-') { while (i < s.Length && s[i] != '\n') i++; continue; }
-            if (c == '/' && At(i + 1) == '*')
-            {
-                int e = s.IndexOf("*/", i + 2, StringComparison.Ordinal); e = e < 0 ? s.Length : e + 2;
-                line += s.Substring(i, e - i).Count(x => x == '\n'); i = e; continue;
-            }
-            if (c == '[' || c == '"' || c == '\'' || ((c == 'N' || c == 'n') && At(i + 1) == '\''))
-            {   // [name], "name", 'text', N'text'; a doubled closing character stands for itself
-                char close = c == '[' ? ']' : c == '"' ? '"' : '\'';
+            if (c == '[' || c == '\'' || ((c == 'N' || c == 'n') && At(i + 1) == '\''))
+            {   // [name], 'text', N'text'; a doubled closing character stands for itself
+                char close = c == '[' ? ']' : '\'';
                 i += close == '\'' && c != '\'' ? 2 : 1;
                 var sb = new System.Text.StringBuilder();
                 while (true)
@@ -193,7 +183,7 @@ sealed class Exec
     internal int P; internal Database Ctx; internal Dictionary<string, object> Vars; internal string ProcName;
     Dictionary<string, object> Row; // the row a WHERE or SET is evaluated on
     static readonly HashSet<string> Reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "BEGIN", "END", "IF", "ELSE", "WHERE", "SET", "FROM", "SELECT", "INSERT", "UPDATE", "DELETE", "AND", "OR", "NOT", "VALUES", "AS", "IS", "EXISTS", "CREATE", "DROP", "USE" };
+        { "BEGIN", "END", "IF", "ELSE", "WHERE", "SET", "FROM", "SELECT", "INSERT", "UPDATE", "DELETE", "AND", "NOT", "VALUES", "AS", "IS", "EXISTS", "CREATE", "DROP", "USE" };
 
     internal Exec(Engine e, Session s, List<Tok> t) { E = e; S = s; T = t; }
 
@@ -250,10 +240,10 @@ sealed class Exec
                 Stmt(yes);
                 if (Kw("ELSE")) { P++; Stmt(run && !yes); }
                 return;
-            case "SET":
+            case "SET": // SET NOCOUNT ON|OFF: no row counts are sent anyway
                 P++; Need("NOCOUNT");
-                bool on = Kw("ON"); if (!on && !Kw("OFF")) throw Syntax();
-                P++; if (run) S.NoCount = on; return;
+                if (!Kw("ON")) Need("OFF"); else P++;
+                return;
             case "USE":
                 P++; string db = Ident();
                 if (run && E.Need(db).Name is var name && name != S.Db) { S.Out?.Env(1, name, S.Db); S.Db = name; }
@@ -285,13 +275,7 @@ sealed class Exec
     }
 
     // ---- conditions, three-valued (null = UNKNOWN)
-    bool? Cond(bool run)
-    {
-        var a = And(run);
-        while (Kw("OR")) { P++; var b = And(run); a = a == true || b == true ? true : a == null || b == null ? null : (bool?)false; }
-        return a;
-    }
-    bool? And(bool run)
+    bool? Cond(bool run) // a AND b ..., NOT, EXISTS, (cond), x IS [NOT] NULL, x op y
     {
         var a = Not(run);
         while (Kw("AND")) { P++; var b = Not(run); a = a == false || b == false ? false : a == null || b == null ? null : (bool?)true; }
@@ -391,8 +375,6 @@ sealed class Exec
                 case "hour": case "hh": return dt.AddHours(k);
                 case "minute": case "mi": case "n": return dt.AddMinutes(k);
                 case "second": case "ss": case "s": return dt.AddSeconds(k);
-                case "month": case "mm": case "m": return dt.AddMonths(k);
-                case "year": case "yy": case "yyyy": return dt.AddYears(k);
             }
             throw Engine.Err(155, 15, 1, $"'{part}' is not a recognized dateadd option.");
         }
@@ -494,13 +476,18 @@ sealed class Exec
         return c;
     }
 
+    static void Unique(Database d, string name)
+    {
+        if (d.Tables.ContainsKey(name) || d.Procs.ContainsKey(name)) throw Engine.Err(2714, 16, 6, $"There is already an object named '{name}' in the database.");
+    }
+
     void CreateTable(bool run)
     {
         var n = Name(); Need("(");
         var cols = new List<Column>();
         do
         {
-            if (Kw("PRIMARY") || Kw("CONSTRAINT") || Kw("UNIQUE"))
+            if (Kw("PRIMARY"))
             {   // a table constraint: skipped up to the next ',' or ')' outside parentheses
                 for (int depth = 0; !(depth == 0 && (Op(",") || Op(")"))); P++)
                     depth += Cur.K == '\0' ? throw Syntax() : Op("(") ? 1 : Op(")") ? -1 : 0;
@@ -520,32 +507,27 @@ sealed class Exec
         if (Kw("ON")) { P++; Ident(); }
         if (!run) return;
         var d = DbOf(n); string name = Last(n);
-        if (d.Tables.ContainsKey(name) || d.Procs.ContainsKey(name)) throw Engine.Err(2714, 16, 6, $"There is already an object named '{name}' in the database.");
+        Unique(d, name);
         var t = d.Tables[name] = new Table { Db = d.Name, Name = name, Cols = cols, Next = cols.FirstOrDefault(c => c.Seed != null)?.Seed ?? 0 };
         E.Log?.Invoke($"[SqlServerStandIn] CREATE TABLE {t.Full} (" + string.Join(", ", cols.Select(c => c.Name + " " + c.Type)) + ")");
     }
 
-    /// <summary>CREATE PROC[EDURE] name [(] @p type[(n)] [OUTPUT], ... [)] AS body: checks the body's syntax and keeps the text.</summary>
+    /// <summary>CREATE PROC[EDURE] name @p type[(n)], ... AS body: checks the body's syntax and keeps the text.</summary>
     void CreateProc(string text)
     {
         P += 2;
         var n = Name();
         var proc = new Proc { Name = Last(n), Text = text, Toks = T };
-        bool paren = Op("("); if (paren) P++;
         while (Cur.K == 'v')
         {
-            string pn = T[P++].S; if (Kw("AS")) P++;
-            var c = ColumnDef(pn);
-            if (Kw("OUT") || Kw("OUTPUT")) P++;
-            proc.Params.Add(c);
+            proc.Params.Add(ColumnDef(T[P++].S));
             if (!Comma()) break;
         }
-        if (paren) Need(")");
         Need("AS");
         proc.Body = P;
         while (Cur.K != '\0') Stmt(false);
         var d = Db;
-        if (d.Procs.ContainsKey(proc.Name) || d.Tables.ContainsKey(proc.Name)) throw Engine.Err(2714, 16, 3, $"There is already an object named '{proc.Name}' in the database.");
+        Unique(d, proc.Name);
         d.Procs[proc.Name] = proc;
         E.Log?.Invoke($"[SqlServerStandIn] CREATE PROCEDURE {d.Name}.dbo.{proc.Name} (" + string.Join(", ", proc.Params.Select(p => p.Name + " " + p.Type)) + ")");
     }
