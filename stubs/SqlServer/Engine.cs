@@ -509,7 +509,7 @@ sealed class Exec
         var d = DbOf(n); string name = Last(n);
         Unique(d, name);
         var t = d.Tables[name] = new Table { Db = d.Name, Name = name, Cols = cols, Next = cols.FirstOrDefault(c => c.Seed != null)?.Seed ?? 0 };
-        E.Log?.Invoke($"[SqlServerStandIn] CREATE TABLE {t.Full} (" + string.Join(", ", cols.Select(c => c.Name + " " + c.Type)) + ")");
+        E.Log?.Invoke($"[SqlServerStandIn] CREATE TABLE {t.Full} (" + string.Join(", ", cols.Select(c => c.Name + " " + c.Type + (c.Length > 0 ? $"({c.Length})" : ""))) + ")");
     }
 
     /// <summary>CREATE PROC[EDURE] name @p type[(n)], ... AS body: checks the body's syntax and keeps the text.</summary>
@@ -529,6 +529,6 @@ sealed class Exec
         var d = Db;
         Unique(d, proc.Name);
         d.Procs[proc.Name] = proc;
-        E.Log?.Invoke($"[SqlServerStandIn] CREATE PROCEDURE {d.Name}.dbo.{proc.Name} (" + string.Join(", ", proc.Params.Select(p => p.Name + " " + p.Type)) + ")");
+        E.Log?.Invoke($"[SqlServerStandIn] CREATE PROCEDURE {d.Name}.dbo.{proc.Name} (" + string.Join(", ", proc.Params.Select(p => p.Name + " " + p.Type + (p.Length > 0 ? $"({p.Length})" : ""))) + ")");
     }
 }
