@@ -33,7 +33,8 @@ namespace BRARETIA.SNMPToEWS
                         alarm.State = "0";
                         // Re-queueing the alarm as a trap with State "0" makes the next
                         // updated-alarms poll store it and push the acknowledged state to clients.
-                        ReceiveTrap.SNMPAlarms.Add(new SNMPAlarm { Source = alarm.SourceName, OID = alarm.SourceID, AlarmText = alarm.Message, State = "0", TimeOccurence = alarm.TimeStampTransition });
+                        // SourceID is SourceName + "/" + OID, so the OID part finds the same event.
+                        ReceiveTrap.SNMPAlarms.Add(new SNMPAlarm { Source = alarm.SourceName, OID = alarm.SourceID.Substring(alarm.SourceName.Length + 1), AlarmText = alarm.Message, State = "0", TimeOccurence = alarm.TimeStampTransition });
                         AcknowledgeAlarm.Add(alarm);
                         Logger.LogInfo("The alarm event {" + Id + "}has been acknowledged:" + alarm.Message);
                     }

@@ -142,6 +142,8 @@ namespace BRARETIA.SnmpToEws.Tests
             Fixture.Soap("AcknowledgeAlarmEvents", $"<request><AcknowledgeAlarmEventsRequest><AcknowledgeAlarmEventsIds><string>{alarm["ID"]}</string></AcknowledgeAlarmEventsIds></AcknowledgeAlarmEventsRequest></request>");
             Assert.Equal("0", AlarmEvents("GetAlarmEvents").Single(e => e["ID"] == alarm["ID"])["State"]);
             Assert.Equal(0, (int)Rows("EWSAlarm").Single(r => (string)r["Message"] == "to acknowledge")["State"]);
+            var updated = AlarmEvents("GetUpdatedAlarmEvents").Single(e => e["Message"] == "to acknowledge");
+            Assert.Equal((alarm["ID"], "0"), (updated["ID"], updated["State"]));
         }
 
         [Fact]
