@@ -30,139 +30,155 @@ namespace BRARETIA.SNMPToEWS
             // Disable timeout processing. Just block until packet is received
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 0);
             int inlen = -1;
-            while (!SnmpManagementProcessor.CheckCancelRequest)
+            // The socket is closed however the loop ends, an abort of the thread included.
+            try
             {
-                byte[] indata = new byte[16 * 1024];
-                // 16KB receive buffer
-                EndPoint peer = new IPEndPoint(IPAddress.Any, 0);
-                try
+                while (!SnmpManagementProcessor.CheckCancelRequest)
                 {
-                    inlen = socket.ReceiveFrom(indata, ref peer);
-                }
-                catch (Exception ex)
-                {
-                    Logger.LogError("Exception {0}", ex.Message);
-                    inlen = -1;
-                }
-
-                if (inlen > 0)
-                {
-                    // Check protocol version
-                    int ver = SnmpPacket.GetProtocolVersion(indata, inlen);
-                    if (ver == (int)SnmpVersion.Ver1)
+                    byte[] indata = new byte[16 * 1024];
+                    // 16KB receive buffer
+                    EndPoint peer = new IPEndPoint(IPAddress.Any, 0);
+                    try
                     {
-                        SnmpV1TrapPacket pkt = new SnmpV1TrapPacket();
-                        pkt.decode(indata, inlen);
-                        string ipAddress = pkt.Pdu.AgentAddress.ToString();
-                        foreach (Vb var in pkt.Pdu.VbList)
-                        {
-                            SNMPAlarms.Add(new SNMPAlarm
-                            {
-                                Source = ipAddress,
-                                OID = var.Oid.ToString(),
-                                AlarmText = var.Value.ToString(),
-                                State = "1",
-                                TimeOccurence = DateTime.Now
-                            });
-                        }
+                        inlen = socket.ReceiveFrom(indata, ref peer);
                     }
-                    else if (ver == (int)SnmpVersion.Ver2)
+                    catch (Exception ex)
                     {
-                        SnmpV2Packet pkt = new SnmpV2Packet();
-                        pkt.decode(indata, inlen);
-                        if (pkt.Pdu.Type != PduType.V2Trap)
-                        {
-                            Logger.LogInfo("*** NOT an SNMPv2 trap ****");
-                        }
-                        else
-                        {
-                            DateTime timeOccurence = DateTime.Now;
-                            foreach (Vb var in pkt.Pdu.VbList)
-                            {
-                                string ipAddress = peer.ToString();
-
-                                if (ipAddress.Contains(":"))
-                                {
-                                    ipAddress = ipAddress.Split(':').First();
-                                }
-
-                                SNMPAlarms.Add(new SNMPAlarm
-                                {
-                                    Source = ipAddress,
-                                    OID = var.Oid.ToString(),
-                                    AlarmText = var.Value.ToString(),
-                                    State = "1",
-                                    TimeOccurence = timeOccurence
-                                });
-                            }
-                        }
+                        Logger.LogError("Exception {0}", ex.Message);
+                        inlen = -1;
                     }
-                    else if (ver == 3)
+
+                    // A packet that cannot be decoded (malformed, or keyed with another secret) is
+                    // logged and dropped, and the loop goes on with the next one.
+                    try
                     {
-                        // Create packet instance indicating that it's a Trap message
-                        SnmpV3Packet pkt = new SnmpV3Packet();
-                        // Get User Security Model
-                        UserSecurityModel usm = pkt.GetUSM(indata, inlen);
-                        if (usm.EngineId.Length == 0 || usm.SecurityName.Length == 0)
+                        if (inlen > 0)
                         {
-                            Logger.LogError("Invalid packet. Authoritative engine id or secure name not set.");
-                        }
-                        else
-                        {
-                            USMPeer peer2 = DataStore.FindPeer(usm.EngineId, usm.SecurityName, peers);
-                            if (peer2 == null)
+                            // Check protocol version
+                            int ver = SnmpPacket.GetProtocolVersion(indata, inlen);
+                            if (ver == (int)SnmpVersion.Ver1)
                             {
-                                Logger.LogError("SNMP packet from unknown peer.");
+                                SnmpV1TrapPacket pkt = new SnmpV1TrapPacket();
+                                pkt.decode(indata, inlen);
+                                string ipAddress = pkt.Pdu.AgentAddress.ToString();
+                                foreach (Vb var in pkt.Pdu.VbList)
+                                {
+                                    lock (SNMPAlarms) SNMPAlarms.Add(new SNMPAlarm
+                                    {
+                                        Source = ipAddress,
+                                        OID = var.Oid.ToString(),
+                                        AlarmText = var.Value.ToString(),
+                                        State = "1",
+                                        TimeOccurence = DateTime.Now
+                                    });
+                                }
                             }
-                            else
+                            else if (ver == (int)SnmpVersion.Ver2)
                             {
-                                pkt.USM.Authentication = peer2.AuthenticationType;
-                                pkt.USM.Privacy = peer2.PrivacyType;
-                                if (peer2.PrivacyType != 0)
-                                {
-                                    pkt.USM.PrivacySecret.Set(peer2.PrivacySecret);
-                                }
-                                if (peer2.AuthenticationType != 0)
-                                {
-                                    pkt.USM.AuthenticationSecret.Set(peer2.AuthenticationSecret);
-                                }
+                                SnmpV2Packet pkt = new SnmpV2Packet();
                                 pkt.decode(indata, inlen);
                                 if (pkt.Pdu.Type != PduType.V2Trap)
                                 {
-                                    Logger.LogError("V3 decoded packet does not contain a valid V2 Trap");
+                                    Logger.LogInfo("*** NOT an SNMPv2 trap ****");
                                 }
                                 else
                                 {
                                     DateTime timeOccurence = DateTime.Now;
-                                    string ipAddress = peer.ToString();
-
-                                    if (ipAddress.Contains(":"))
+                                    foreach (Vb var in pkt.Pdu.VbList)
                                     {
-                                        ipAddress = ipAddress.Split(':').First();
-                                    }
+                                        string ipAddress = peer.ToString();
 
-                                    foreach (Vb var2 in pkt.Pdu.VbList)
-                                    {
-                                        SNMPAlarms.Add(new SNMPAlarm
+                                        if (ipAddress.Contains(":"))
+                                        {
+                                            ipAddress = ipAddress.Split(':').First();
+                                        }
+
+                                        lock (SNMPAlarms) SNMPAlarms.Add(new SNMPAlarm
                                         {
                                             Source = ipAddress,
-                                            OID = var2.Oid.ToString(),
-                                            AlarmText = var2.Value.ToString(),
+                                            OID = var.Oid.ToString(),
+                                            AlarmText = var.Value.ToString(),
                                             State = "1",
                                             TimeOccurence = timeOccurence
                                         });
                                     }
                                 }
                             }
+                            else if (ver == 3)
+                            {
+                                // Create packet instance indicating that it's a Trap message
+                                SnmpV3Packet pkt = new SnmpV3Packet();
+                                // Get User Security Model
+                                UserSecurityModel usm = pkt.GetUSM(indata, inlen);
+                                if (usm.EngineId.Length == 0 || usm.SecurityName.Length == 0)
+                                {
+                                    Logger.LogError("Invalid packet. Authoritative engine id or secure name not set.");
+                                }
+                                else
+                                {
+                                    USMPeer peer2 = DataStore.FindPeer(usm.EngineId, usm.SecurityName, peers);
+                                    if (peer2 == null)
+                                    {
+                                        Logger.LogError("SNMP packet from unknown peer.");
+                                    }
+                                    else
+                                    {
+                                        pkt.USM.Authentication = peer2.AuthenticationType;
+                                        pkt.USM.Privacy = peer2.PrivacyType;
+                                        if (peer2.PrivacyType != 0)
+                                        {
+                                            pkt.USM.PrivacySecret.Set(peer2.PrivacySecret);
+                                        }
+                                        if (peer2.AuthenticationType != 0)
+                                        {
+                                            pkt.USM.AuthenticationSecret.Set(peer2.AuthenticationSecret);
+                                        }
+                                        pkt.decode(indata, inlen);
+                                        if (pkt.Pdu.Type != PduType.V2Trap)
+                                        {
+                                            Logger.LogError("V3 decoded packet does not contain a valid V2 Trap");
+                                        }
+                                        else
+                                        {
+                                            DateTime timeOccurence = DateTime.Now;
+                                            string ipAddress = peer.ToString();
+
+                                            if (ipAddress.Contains(":"))
+                                            {
+                                                ipAddress = ipAddress.Split(':').First();
+                                            }
+
+                                            foreach (Vb var2 in pkt.Pdu.VbList)
+                                            {
+                                                lock (SNMPAlarms) SNMPAlarms.Add(new SNMPAlarm
+                                                {
+                                                    Source = ipAddress,
+                                                    OID = var2.Oid.ToString(),
+                                                    AlarmText = var2.Value.ToString(),
+                                                    State = "1",
+                                                    TimeOccurence = timeOccurence
+                                                });
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        else if (inlen == 0)
+                        {
+                            Logger.LogError("Zero length packet received.");
                         }
                     }
-                }
-                else if (inlen == 0)
-                {
-                    Logger.LogError("Zero length packet received.");
+                    catch (Exception ex)
+                    {
+                        Logger.LogError("Trap packet dropped: {0}", ex.Message);
+                    }
                 }
             }
-            socket.Close();
+            finally
+            {
+                socket.Close();
+            }
         }
     }
 }

@@ -24,6 +24,9 @@ namespace BRARETIA.SNMPToEWS
         public static List<string> ServerList = new List<string>();
         public static ConcurrentDictionary<string, List<SourceObject>> SourceList = new ConcurrentDictionary<string, List<SourceObject>>();
         public static List<string> OfflineIPList = new List<string>();
+        // How often a v3 get is sent again after a usmStats report (unknown engine id or user, or
+        // not in the time window) before the report is returned.
+        const int UsmReportResends = 2;
 
 
 
@@ -48,7 +51,7 @@ namespace BRARETIA.SNMPToEWS
                     OID = drow["OID"].ToString(),
                     ValueType = drow["ValueType"].ToString(),
                     ServerIP = drow["Server IP"].ToString(),
-                    Version = drow["Version"].ToString() ?? "2",
+                    Version = drow["Version"].ToString() == "" ? "2" : drow["Version"].ToString(),
                     User = drow["User"].ToString(),
                     AuthPass = drow["AuthPass"].ToString(),
                     PrivPass = drow["PrivPass"].ToString(),
@@ -134,6 +137,7 @@ namespace BRARETIA.SNMPToEWS
         /// </summary>
         public static List<SnmpV2Packet> SNMP_ServerParaSingle(string IP, List<DeviceOidsJson> OIDS)
         {
+            UdpTarget target = null;
             try
             {
                 List<SnmpV2Packet> results = new List<SnmpV2Packet>();
@@ -141,7 +145,7 @@ namespace BRARETIA.SNMPToEWS
                 param.Version = SnmpVersion.Ver2;
                 IpAddress peer = new IpAddress(IP);
                 // Port 161, 2000 ms timeout, 1 retry.
-                UdpTarget target = new UdpTarget((IPAddress)peer, 161, 2000, 1);
+                target = new UdpTarget((IPAddress)peer, 161, 2000, 1);
                 Pdu pdu = new Pdu(PduType.Get);
                 int numofoids = SnmpManagementProcessor.GetNumberofOids;
                 for (int j = 0; j < OIDS.Count; j += numofoids)
@@ -162,13 +166,15 @@ namespace BRARETIA.SNMPToEWS
             }
             catch (Exception ex)
             {
+                target?.Dispose();
                 LogCategory.Processor.LogError("Device Offline - " + IP + " :: exception - " + ex);
                 return null;
             }
         }
 
         /// <summary>
-        /// Single-OID SNMPv2 get. Exceptions are not caught here and reach the caller.
+        /// Single-OID SNMPv2 get. Exceptions are not caught here and reach the caller; the target
+        /// is disposed either way.
         /// </summary>
         public static SnmpV2Packet SNMP_ServerParaSingle(string IP, string OID, string Community)
         {
@@ -181,8 +187,15 @@ namespace BRARETIA.SNMPToEWS
             Pdu pdu = new Pdu(PduType.Get);
             pdu.VbList.Add(OID);
 
-            SnmpV2Packet result = (SnmpV2Packet)target.Request(pdu, param);
-            target.Dispose();
+            SnmpV2Packet result;
+            try
+            {
+                result = (SnmpV2Packet)target.Request(pdu, param);
+            }
+            finally
+            {
+                target.Dispose();
+            }
 
             return result;
 
@@ -215,9 +228,11 @@ namespace BRARETIA.SNMPToEWS
             {
                 SnmpV3Packet result = (SnmpV3Packet)target.Request(pdu, param);
                 // A Report PDU that carries one of these usmStats OIDs makes the request be sent
-                // again. Any other Report ends the loop and is returned to the caller as-is. If
-                // the agent keeps answering with these reports, the loop does not end.
-                while (result.Pdu.Type == PduType.Report)
+                // again, at most UsmReportResends times, with the engine values the report brought.
+                // Any other Report, or the last one, ends the loop and is returned to the caller
+                // as-is.
+                int resends = 0;
+                while (result.Pdu.Type == PduType.Report && resends++ < UsmReportResends)
                 {
                     Logger.LogDebug(LogCategory.Processor, $"Type of result PDU is : {result.Pdu.Type} and OID is {result.Pdu.VbList[0].Oid}");
                     if (result.Pdu.VbList.FirstOrDefault(o => o.Oid.ToString() == "1.3.6.1.6.3.15.1.1.4.0"
@@ -239,6 +254,7 @@ namespace BRARETIA.SNMPToEWS
             catch (Exception ex)
             {
                 Logger.LogError(LogCategory.Processor, "Error when trying to get SNMP value" + ex.Message);
+                target.Dispose();
                 return null;
             }
 
@@ -280,7 +296,8 @@ namespace BRARETIA.SNMPToEWS
                     try
                     {
                         SnmpV3Packet _result = (SnmpV3Packet)target.Request(pdu, param);
-                        while (_result.Pdu.Type == PduType.Report)
+                        int resends = 0;
+                        while (_result.Pdu.Type == PduType.Report && resends++ < UsmReportResends)
                         {
                             if (_result.Pdu.VbList.FirstOrDefault(o => o.Oid.ToString() == "1.3.6.1.6.3.15.1.1.4.0"
                                              || o.Oid.ToString() == "1.3.6.1.6.3.15.1.1.3.0"
@@ -298,6 +315,8 @@ namespace BRARETIA.SNMPToEWS
                     }
                     catch (Exception ex)
                     {
+                        LogCategory.Processor.LogError("Device Offline - " + IP + " :: exception - " + ex);
+                        target.Dispose();
                         return null;
                     }
                 }
@@ -344,15 +363,16 @@ namespace BRARETIA.SNMPToEWS
             }
             else if (type.ToLower() == "double")
             {
-                // "double" is sent as Gauge32 and "bool" as Counter32. Any other type, including
-                // "datetime", is sent as an OctetString built from the raw text.
+                // "double" is sent as Gauge32 and "bool" as an Integer32 TruthValue (true 1, false
+                // 2; a number is sent as it is). Any other type, including "datetime", is sent as
+                // an OctetString built from the raw text.
                 Gauge32 g32 = new Gauge32(value);
                 pdu.VbList.Add(nextOid, g32);
             }
             else if (type.ToLower() == "bool")
             {
-                Counter32 cnt = new Counter32(value);
-                pdu.VbList.Add(nextOid, cnt);
+                Integer32 truth = new Integer32(bool.TryParse(value, out bool b) ? (b ? "1" : "2") : value);
+                pdu.VbList.Add(nextOid, truth);
             }
             else if (type.ToLower() == "datetime")
             {
@@ -376,6 +396,7 @@ namespace BRARETIA.SNMPToEWS
             catch (Exception ex)
             {
                 LogCategory.Processor.LogError("Error when trying to set SNMP value" + ex.Message);
+                target.Dispose();
 
                 // The failure is logged and then rethrown as an ArgumentException naming "Value",
                 // so callers see it as a rejected value.
@@ -393,6 +414,7 @@ namespace BRARETIA.SNMPToEWS
             if (Community != null) { authKey = new OctetString(Community); }
             // Create SNMPv2 security parameters
             AgentParameters param = new AgentParameters(authKey);
+            param.Version = SnmpVersion.Ver2;
             IpAddress peer = new IpAddress(IP);
             UdpTarget target = new UdpTarget((IPAddress)peer, 161, 2000, 1);
             Oid nextOid = new Oid(OID);
@@ -409,8 +431,8 @@ namespace BRARETIA.SNMPToEWS
             }
             else if (type.ToLower() == "bool")
             {
-                Counter32 cnt = new Counter32(value);
-                pdu.VbList.Add(nextOid, cnt);
+                Integer32 truth = new Integer32(bool.TryParse(value, out bool b) ? (b ? "1" : "2") : value);
+                pdu.VbList.Add(nextOid, truth);
             }
             else if (type.ToLower() == "datetime")
             {
@@ -434,6 +456,7 @@ namespace BRARETIA.SNMPToEWS
             catch (Exception ex)
             {
                 LogCategory.Processor.LogError("SNMP v2 set Error: {0}", ex.Message);
+                target.Dispose();
                 throw new ArgumentException("Error when trying to set value" + ex.Message, "Value");
             }
 

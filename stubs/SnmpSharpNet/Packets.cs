@@ -31,6 +31,9 @@ namespace SnmpSharpNet
             Ber.Seq(0x30, Ber.I(version), Ber.S(community.Bytes), pdu.Encode(requestId));
     }
 
+    // An SNMPv1 message: the same layout, but not a v2c packet.
+    public class SnmpV1Packet : SnmpPacket { }
+
     public class SnmpV1TrapPacket : SnmpV2Packet
     {
         public new TrapPdu Pdu => base.Pdu as TrapPdu;

@@ -13,7 +13,7 @@ namespace SnmpSharpNet
     {
         public AgentParameters(OctetString community) { Community.Set(community); }
         internal OctetString Community = new OctetString();
-        public SnmpVersion Version { get; set; } = SnmpVersion.Ver2;
+        public SnmpVersion Version { get; set; } = SnmpVersion.Ver1;
     }
 
     // SNMPv3 user and the agent's engine state learnt by Discovery and from responses.
@@ -60,7 +60,8 @@ namespace SnmpSharpNet
 
         static int NextId() => Interlocked.Increment(ref nextId) & 0x7FFFFFFF;
 
-        // v1/v2c request. Throws TimeoutException after the retries, and InvalidOperationException
+        // v1/v2c request (v1 unless param.Version says otherwise), answered with a packet of that
+        // version. Throws TimeoutException after the retries, and InvalidOperationException
         // when the agent answers with a non-zero error-status (e.g. a refused set).
         public SnmpPacket Request(Pdu pdu, AgentParameters param)
         {
@@ -74,7 +75,7 @@ namespace SnmpSharpNet
                 resp = p; return true;
             });
             Check(resp.Pdu);
-            return resp;
+            return param.Version == SnmpVersion.Ver1 ? new SnmpV1Packet { Pdu = resp.Pdu } : (SnmpPacket)resp;
         }
 
         // SNMPv3 request with the user set by authPriv. Engine boots/time are taken from every

@@ -93,12 +93,16 @@ namespace BRARETIA.SnmpToEws.Tests
             Assert.Contains("Lab-v3", Fixture.Run("snmpget", "-v2c -c public 127.0.0.1 1.3.6.1.2.1.1.6.0"));
             var refused = SetValue("127.0.0.1/1.3.6.1.2.1.1.1.0", "no").Single();
             Assert.Equal(("false", "Value could not be set over SNMP"), (refused["Success"], refused["Message"]));
+            // A bool goes out as an INTEGER TruthValue: snmpEnableAuthenTraps takes 2 for false.
+            Assert.Equal("2", SNMPPolling.SNMP_ServerParaSingleV2Set("127.0.0.1", "1.3.6.1.2.1.11.30.0", "private", "Bool", "false").Pdu.VbList[0].Value.ToString());
+            Assert.Contains("INTEGER: 2", Fixture.Run("snmpget", "-v2c -c public 127.0.0.1 1.3.6.1.2.1.11.30.0"));
         }
 
         [Fact]
         public void Traps_V1V2cV3_Received_UnknownUserDropped()
         {
             Trap("-v3 -e 0x8000000001020304 -u stranger -l authPriv -a SHA -A trapauthpass -x AES -X trapprivpass", "stranger-trap");
+            Trap("-v3 -e 0x8000000001020304 -u trapuser -l authPriv -a SHA -A wrongauthpass -x AES -X trapprivpass", "wrong-key-trap");
             Fixture.Run("snmptrap", $"-v1 -c public 127.0.0.1:{Fixture.TrapPort} 1.3.6.1.4.1.8072.2.3 127.0.0.7 6 17 \"\" {Heartbeat} s v1-trap");
             Trap("-v2c -c public", "v2c-trap");
             Trap("-v3 -e 0x8000000001020304 -u trapuser -l authPriv -a SHA -A trapauthpass -x AES -X trapprivpass", "v3-trap");
@@ -106,7 +110,7 @@ namespace BRARETIA.SnmpToEws.Tests
             var texts = Queued().Select(a => a.Source + " " + a.AlarmText).ToList();
             Assert.Contains("127.0.0.7 v1-trap", texts);
             Assert.Contains("127.0.0.1 v2c-trap", texts);
-            Assert.DoesNotContain(texts, t => t.Contains("stranger"));
+            Assert.DoesNotContain(texts, t => t.Contains("stranger") || t.Contains("wrong-key"));
         }
 
         [Fact]

@@ -20,6 +20,10 @@ namespace BRARETIA.SnmpToEws.Tests
             Assert.Equal(Environment.MachineName, SNMPPolling.SNMP_ServerParaSingle("127.0.0.1", SysName, "public").Pdu.VbList[0].Value.ToString());
             var v3 = SNMPPolling.SNMP_ServerParaSingleV3("127.0.0.3", SysName, "md5privpass", "md5authpass", null, AuthenticationDigests.MD5, PrivacyProtocols.DES, "md5user");
             Assert.Equal(Environment.MachineName, v3.Pdu.VbList[0].Value.ToString());
+            // An unknown user keeps getting a usmStats report: the get gives up and returns it.
+            var unknown = System.Threading.Tasks.Task.Run(() => SNMPPolling.SNMP_ServerParaSingleV3("127.0.0.3", SysName, "md5privpass", "md5authpass", null, AuthenticationDigests.MD5, PrivacyProtocols.DES, "nosuchuser"));
+            Assert.True(unknown.Wait(20000));
+            Assert.Equal(PduType.Report, unknown.Result.Pdu.Type);
         }
 
         [Fact]
