@@ -25,18 +25,22 @@ namespace BRARETIA.SNMPToEWS
             try
             {
                 List<AlarmEventsType> AcknowledgeAlarm = new List<AlarmEventsType>();
-                foreach (string Id in acklist)
+                // The shared alarm list and trap queue are locked while they are read and changed.
+                lock (MyGetUpdatedAlarmEventProcessor.alarmEvents)
                 {
-                    AlarmEventsType alarm = MyGetUpdatedAlarmEventProcessor.alarmEvents.FirstOrDefault(x => x.ID == Id);
-                    if (alarm != null)
+                    foreach (string Id in acklist)
                     {
-                        alarm.State = "0";
-                        // Re-queueing the alarm as a trap with State "0" makes the next
-                        // updated-alarms poll store it and push the acknowledged state to clients.
-                        // SourceID is SourceName + "/" + OID, so the OID part finds the same event.
-                        ReceiveTrap.SNMPAlarms.Add(new SNMPAlarm { Source = alarm.SourceName, OID = alarm.SourceID.Substring(alarm.SourceName.Length + 1), AlarmText = alarm.Message, State = "0", TimeOccurence = alarm.TimeStampTransition });
-                        AcknowledgeAlarm.Add(alarm);
-                        Logger.LogInfo("The alarm event {" + Id + "}has been acknowledged:" + alarm.Message);
+                        AlarmEventsType alarm = MyGetUpdatedAlarmEventProcessor.alarmEvents.FirstOrDefault(x => x.ID == Id);
+                        if (alarm != null)
+                        {
+                            alarm.State = "0";
+                            // Re-queueing the alarm as a trap with State "0" makes the next
+                            // updated-alarms poll store it and push the acknowledged state to clients.
+                            // SourceID is SourceName + "/" + OID, so the OID part finds the same event.
+                            lock (ReceiveTrap.SNMPAlarms) ReceiveTrap.SNMPAlarms.Add(new SNMPAlarm { Source = alarm.SourceName, OID = alarm.SourceID.Substring(alarm.SourceName.Length + 1), AlarmText = alarm.Message, State = "0", TimeOccurence = alarm.TimeStampTransition });
+                            AcknowledgeAlarm.Add(alarm);
+                            Logger.LogInfo("The alarm event {" + Id + "}has been acknowledged:" + alarm.Message);
+                        }
                     }
                 }
                 foreach(AlarmEventsType al in AcknowledgeAlarm)

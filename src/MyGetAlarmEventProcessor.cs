@@ -22,25 +22,29 @@ namespace BRARETIA.SNMPToEWS
         /// <param name="isLastPage"></param>
         protected override void PushDataOntoResponse(GetAlarmEventsResponse1 response, List<AlarmEventsType> pageOfData, bool moreDataAvailable, int nextPage, bool isLastPage)
         {
-            if (MyGetUpdatedAlarmEventProcessor.alarmEvents.Count() > 0)
+            // The shared alarm list is locked while it is read.
+            lock (MyGetUpdatedAlarmEventProcessor.alarmEvents)
             {
-                try
+                if (MyGetUpdatedAlarmEventProcessor.alarmEvents.Count() > 0)
                 {
-                    // The paging arguments from the base page are passed with the full list. On an
-                    // exception the error is only logged.
-                    base.PushDataOntoResponse(response, MyGetUpdatedAlarmEventProcessor.alarmEvents, moreDataAvailable, nextPage, isLastPage);
+                    try
+                    {
+                        // The full list is all there is, so it goes out as the last page. On an
+                        // exception the error is only logged.
+                        base.PushDataOntoResponse(response, MyGetUpdatedAlarmEventProcessor.alarmEvents, false, nextPage, true);
+                    }
+                    catch (Exception ex)
+                    {
+
+                        Logger.LogError("When get alarms:" + ex.Message);
+
+                    }
                 }
-                catch (Exception ex)
+                else
                 {
 
-                    Logger.LogError("When get alarms:" + ex.Message);
-
+                    base.PushDataOntoResponse(response, pageOfData, moreDataAvailable, nextPage, isLastPage);
                 }
-            }
-            else
-            {
-
-                base.PushDataOntoResponse(response, pageOfData, moreDataAvailable, nextPage, isLastPage);
             }
         }
     }

@@ -25,10 +25,12 @@ namespace BRARETIA.SNMPToEWS
         public static List<AlarmEventsType> alarmEvents = new List<AlarmEventsType>();
 
         /// <summary>
-        /// Store the received snmp alarms in the database and translate them into alarmevent objects for the EWS Client
+        /// Store the received snmp alarms in the database and translate them into alarmevent objects for the EWS Client.
+        /// Returns how many alarms, from the start of the list, were stored; a failed write stops there.
         /// </summary>
-        private void serializeAlarm(List<SNMPAlarm> AlarmList)
+        private int serializeAlarm(List<SNMPAlarm> AlarmList)
         {
+            int stored = 0;
             SetDatabase newInstance = new SetDatabase
             {
                 ConnectionString = SnmpManagementProcessor.GetConnectionString.Replace("master", SnmpManagementProcessor.GetDatabaseName),
@@ -109,7 +111,7 @@ namespace BRARETIA.SNMPToEWS
                             alarmEvents.Add(new AlarmEventsType { Acknowledgeable = "1", SourceName = ServerName, State = alarm.State, ID = Guid.NewGuid().ToString(), Message = text, TimeStampOccurrence = alarm.TimeOccurence, TimeStampTransition = alarm.TimeOccurence, SourceID = ServerName + "/" + alarm.OID, Priority = Priority, Type = AlarmType });
                         }
                     }
-                 
+                    stored++;
                 }
                 if (AlarmList.Count() > 0)
                 {
@@ -120,6 +122,7 @@ namespace BRARETIA.SNMPToEWS
             {
                 Logger.LogError("When updating Alarms:" + ex.Message);
             }
+            return stored;
         }
 
         /// <summary>
@@ -210,25 +213,30 @@ namespace BRARETIA.SNMPToEWS
         /// <param name="isLastPage"></param>
         protected override void PushDataOntoResponse(GetUpdatedAlarmEventsResponse1 response, List<AlarmEventsType> pageOfData, bool moreDataAvailable, int nextPage, bool isLastPage)
         {
-            // Queued traps are merged before the queue is cleared, then the full alarm list
-            // replaces the base page.
-            if (ReceiveTrap.SNMPAlarms.Count() > 0)
+            // The alarm list and the trap queue are shared by every request and the trap thread,
+            // so both are locked while they are read and changed.
+            lock (alarmEvents) lock (ReceiveTrap.SNMPAlarms)
             {
-                try
+                // Queued traps are merged and the stored ones taken off the queue, then the full
+                // alarm list replaces the base page. Traps after a failed write stay queued for the
+                // next call. The full list is all there is, so no further page is announced.
+                if (ReceiveTrap.SNMPAlarms.Count() > 0)
                 {
-                    serializeAlarm(ReceiveTrap.SNMPAlarms);
-                    ReceiveTrap.SNMPAlarms.Clear(); // Read and Clear the alarms
-                    base.PushDataOntoResponse(response, alarmEvents, moreDataAvailable, nextPage, isLastPage);
+                    try
+                    {
+                        ReceiveTrap.SNMPAlarms.RemoveRange(0, serializeAlarm(ReceiveTrap.SNMPAlarms)); // Read and remove the stored alarms
+                        base.PushDataOntoResponse(response, alarmEvents, false, nextPage, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogError("When push alarm data onto response:" + ex.Message);
+                    }
                 }
-                catch (Exception ex)
+                else
                 {
-                    Logger.LogError("When push alarm data onto response:" + ex.Message);
+                    // With no new traps, the base page is returned unchanged.
+                    base.PushDataOntoResponse(response, pageOfData, moreDataAvailable, nextPage, isLastPage);
                 }
-            }
-            else
-            {
-                // With no new traps, the base page is returned unchanged.
-                base.PushDataOntoResponse(response, pageOfData, moreDataAvailable, nextPage, isLastPage);
             }
         }       
     }

@@ -174,7 +174,7 @@ namespace BRARETIA.SNMPToEWS
                 try
                 {                    
                     
-                    EnsureContainerItem(path, item.Name, null, EwsContainerTypeEnum.Org, rcontainer); 
+                    EnsureContainerItem(path, item.Name, item.Description, EwsContainerTypeEnum.Org, rcontainer); 
                 }
                 catch (Exception ex)
                 {
@@ -193,7 +193,7 @@ namespace BRARETIA.SNMPToEWS
                 var parent = Adapter.ContainerItems.FirstOrDefault(x => x.AlternateId == "RootContainer/" + path);
                 try
                 {
-                    EnsureValueItem(itemId, name, null,type,parent);
+                    EnsureValueItem(itemId, name, item.Description,type,parent);
                 }
                 catch (Exception ex)
                 {

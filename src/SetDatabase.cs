@@ -25,20 +25,22 @@ namespace BRARETIA.SNMPToEWS
 
         private void SQLCmd(string ConnectionString, string CreateCmd)
         {
-            SqlConnection conn = new SqlConnection(ConnectionString);
-            SqlCommand sqU = new SqlCommand();
-            sqU.CommandText = CreateCmd;
-            sqU.CommandType = CommandType.Text;
-            sqU.Connection = conn;
-            try
+            using (SqlConnection conn = new SqlConnection(ConnectionString))
             {
-                conn.Open();
-                sqU.ExecuteNonQuery();
-                conn.Close();
-            }
-            catch (Exception ex) 
-            {
-                Logger.LogError("When send SQL command to database:" + ex.Message);
+                SqlCommand sqU = new SqlCommand();
+                sqU.CommandText = CreateCmd;
+                sqU.CommandType = CommandType.Text;
+                sqU.Connection = conn;
+                try
+                {
+                    conn.Open();
+                    sqU.ExecuteNonQuery();
+                    conn.Close();
+                }
+                catch (Exception ex) 
+                {
+                    Logger.LogError("When send SQL command to database:" + ex.Message);
+                }
             }
         }
 
@@ -209,60 +211,68 @@ END";
         public void WriteEWSAlarm(Ews.Server.Contract.AlarmEventsType AlarmEvent)
         {
             string cmdText = SnmpManagementProcessor.GetDatabaseName + ".dbo.SetEWSAlarm";
-            SqlConnection conn = new SqlConnection(ConnectionString);
-            conn.Open();
-            SqlCommand cmd = new SqlCommand(cmdText, conn);
-            cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.Add("@SourceName", SqlDbType.VarChar, 255).Value = AlarmEvent.SourceName;
-            cmd.Parameters.Add("Message", SqlDbType.VarChar, 255).Value = AlarmEvent.Message;
-            cmd.Parameters.Add("State", SqlDbType.VarChar, 255).Value = AlarmEvent.State;
-            cmd.Parameters.Add("TimeStampOccurrence", SqlDbType.VarChar, 255).Value = AlarmEvent.TimeStampOccurrence.ToString("yyyy-MM-dd HH:mm:ss");
-            cmd.Parameters.Add("TimeStampTransition", SqlDbType.VarChar, 255).Value = AlarmEvent.TimeStampTransition.ToString("yyyy-MM-dd HH:mm:ss");
-            cmd.Parameters.Add("Acknowledgeable", SqlDbType.VarChar, 255).Value = AlarmEvent.Acknowledgeable;
-            cmd.Parameters.Add("Priority", SqlDbType.VarChar, 255).Value = AlarmEvent.Priority;
-            cmd.Parameters.Add("Type", SqlDbType.VarChar, 255).Value = AlarmEvent.Type;
-            cmd.ExecuteNonQuery();
-            conn.Close();
+            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            {
+                conn.Open();
+                SqlCommand cmd = new SqlCommand(cmdText, conn);
+                cmd.CommandType = CommandType.StoredProcedure;
+                cmd.Parameters.Add("@SourceName", SqlDbType.VarChar, 255).Value = AlarmEvent.SourceName;
+                cmd.Parameters.Add("Message", SqlDbType.VarChar, 255).Value = AlarmEvent.Message;
+                cmd.Parameters.Add("State", SqlDbType.VarChar, 255).Value = AlarmEvent.State;
+                cmd.Parameters.Add("TimeStampOccurrence", SqlDbType.VarChar, 255).Value = AlarmEvent.TimeStampOccurrence.ToString("yyyy-MM-dd HH:mm:ss");
+                cmd.Parameters.Add("TimeStampTransition", SqlDbType.VarChar, 255).Value = AlarmEvent.TimeStampTransition.ToString("yyyy-MM-dd HH:mm:ss");
+                cmd.Parameters.Add("Acknowledgeable", SqlDbType.VarChar, 255).Value = AlarmEvent.Acknowledgeable;
+                cmd.Parameters.Add("Priority", SqlDbType.VarChar, 255).Value = AlarmEvent.Priority;
+                cmd.Parameters.Add("Type", SqlDbType.VarChar, 255).Value = AlarmEvent.Type;
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
         }
 
         public void WriteSNMPAlarm(SNMPAlarm AlarmEvent)
         {
             string cmdText = SnmpManagementProcessor.GetDatabaseName + ".dbo.SetSNMPAlarm";
-            SqlConnection conn = new SqlConnection(ConnectionString);
-            conn.Open();
-            SqlCommand cmd = new SqlCommand(cmdText, conn);
-            cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.Add("@OID", SqlDbType.VarChar, 255).Value = AlarmEvent.OID;
-            cmd.Parameters.Add("@SourceIP", SqlDbType.VarChar, 255).Value = AlarmEvent.Source;
-            cmd.Parameters.Add("@DeviceName", SqlDbType.VarChar, 255).Value = AlarmEvent.OID;
-            cmd.Parameters.Add("@AlarmText", SqlDbType.VarChar, 255).Value = AlarmEvent.AlarmText;
-            cmd.Parameters.Add("@TimeOccurence", SqlDbType.VarChar, 255).Value = AlarmEvent.TimeOccurence.ToString("yyyy-MM-dd HH:mm:ss");
-            cmd.ExecuteNonQuery();
-            conn.Close();
+            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            {
+                conn.Open();
+                SqlCommand cmd = new SqlCommand(cmdText, conn);
+                cmd.CommandType = CommandType.StoredProcedure;
+                cmd.Parameters.Add("@OID", SqlDbType.VarChar, 255).Value = AlarmEvent.OID;
+                cmd.Parameters.Add("@SourceIP", SqlDbType.VarChar, 255).Value = AlarmEvent.Source;
+                cmd.Parameters.Add("@DeviceName", SqlDbType.VarChar, 255).Value = SnmpManagementProcessor.DeviceList.FirstOrDefault(x => x.SourceIP == AlarmEvent.Source)?.SourceName ?? AlarmEvent.Source;
+                cmd.Parameters.Add("@AlarmText", SqlDbType.VarChar, 255).Value = AlarmEvent.AlarmText;
+                cmd.Parameters.Add("@TimeOccurence", SqlDbType.VarChar, 255).Value = AlarmEvent.TimeOccurence.ToString("yyyy-MM-dd HH:mm:ss");
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
         }
 
         public void ClearOldSNMPAlarms(int Days)
         {
             string commandText = SnmpManagementProcessor.GetDatabaseName + ".dbo.DeleteOldSNMPAlarms";
-            SqlConnection conn = new SqlConnection(ConnectionString);
-            conn.Open();
-            SqlCommand cmd = new SqlCommand(commandText, conn);
-            cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.Add("@Days", SqlDbType.Int).Value = Days;
-            cmd.ExecuteNonQuery();
-            conn.Close();
+            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            {
+                conn.Open();
+                SqlCommand cmd = new SqlCommand(commandText, conn);
+                cmd.CommandType = CommandType.StoredProcedure;
+                cmd.Parameters.Add("@Days", SqlDbType.Int).Value = Days;
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
         }
 
         public void ClearOldEWSAlarms(int Days)
         {
             string commandText = SnmpManagementProcessor.GetDatabaseName + ".dbo.DeleteOldEwsAlarms";
-            SqlConnection conn = new SqlConnection(ConnectionString);
-            conn.Open();
-            SqlCommand cmd = new SqlCommand(commandText, conn);
-            cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.Add("@Days", SqlDbType.Int).Value = Days;
-            cmd.ExecuteNonQuery();
-            conn.Close();
+            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            {
+                conn.Open();
+                SqlCommand cmd = new SqlCommand(commandText, conn);
+                cmd.CommandType = CommandType.StoredProcedure;
+                cmd.Parameters.Add("@Days", SqlDbType.Int).Value = Days;
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
         }
     }
 }

@@ -356,9 +356,8 @@ namespace BRARETIA.SNMPToEWS
                 }
 
                 FriendlyNames fNames = GetFriendlyNames(EwsServerAdaptor.ServerId) ?? new FriendlyNames();
-                // When the file exists, its rows are appended to the stored names without checking
-                // for duplicates. Loading the same file on each start adds the same OID entries
-                // again.
+                // When the file exists, each of its rows replaces a stored name for the same OID, so
+                // loading the same file on each start adds no duplicates and an edited text wins.
                 if (File.Exists(AlarmTextPath))
                 {
                     try
@@ -373,6 +372,7 @@ namespace BRARETIA.SNMPToEWS
                                 OID = row["OID"].ToString(),
                                 Text = row["FriendlyText"].ToString()
                             };
+                            fNames.Names.RemoveAll(n => n.OID == f.OID);
                             fNames.Names.Add(f);
 
                         }
@@ -492,9 +492,9 @@ namespace BRARETIA.SNMPToEWS
 
                         dev.OIDS.Add(doids);
 
-                        // The device's FriendlyName is set twice: first to the device name, then
-                        // to the OID's friendly name. The second assignment wins.
-                        dev.FriendlyName = oid.FriendlyName;
+                        // The device's FriendlyName is set twice: first to the device's friendly
+                        // name, then to the device name, as for its later OIDs. The second wins.
+                        dev.FriendlyName = oid.DeviceName;
                         devs.DevicesJson.Add(dev);
 
                     }
@@ -676,8 +676,9 @@ namespace BRARETIA.SNMPToEWS
                 var peers = DataStore.ConvertToPeers(DeviceList);
                 if (peers != null)
                 {
-                    // Peers are appended to the static PeerList without clearing it first, so a
-                    // second Execute in the same process would add them again.
+                    // The static PeerList is refilled, so a second Execute in the same process
+                    // does not add the peers again.
+                    PeerList.Clear();
                     PeerList.AddRange(peers);
                 }
             }
@@ -711,7 +712,8 @@ namespace BRARETIA.SNMPToEWS
 
         public void PopulateDeviceList()
         {
-            
+            // The static DeviceList is refilled on each Execute in the same process.
+            DeviceList.Clear();
             if (File.Exists(CSVFilePath))
             {
 

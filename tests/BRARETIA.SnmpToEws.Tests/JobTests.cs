@@ -121,7 +121,7 @@ namespace BRARETIA.SnmpToEws.Tests
             Fixture.Wait(() => Queued().Any(a => a.AlarmText == "updated-trap"));
             var first = AlarmEvents("GetUpdatedAlarmEvents").Single(e => e["SourceID"] == "Local agent/" + Heartbeat);
             Assert.Equal(("Local agent", "Heartbeat from the agent", "50", "LocalTrap", "1"), (first["SourceName"], first["Message"], first["Priority"], first["Type"], first["State"]));
-            Assert.Contains(Rows("SNMPAlarm"), r => (string)r["AlarmText"] == "updated-trap" && (string)r["SourceIP"] == "127.0.0.1");
+            Assert.Contains(Rows("SNMPAlarm"), r => (string)r["AlarmText"] == "updated-trap" && (string)r["SourceIP"] == "127.0.0.1" && (string)r["DeviceName"] == "Local agent");
             var count = (int)Rows("EWSAlarm").Single(r => (string)r["Message"] == "Heartbeat from the agent")["Count"];
 
             Trap("-v2c -c public", "updated-again");
@@ -133,6 +133,13 @@ namespace BRARETIA.SnmpToEws.Tests
             ReceiveTrap.SNMPAlarms.Add(new SNMPAlarm { Source = "127.0.0.8", OID = "1.3.6.1.4.1.99.2", AlarmText = "unmatched", State = "1", TimeOccurence = DateTime.Now });
             var unmatched = AlarmEvents("GetUpdatedAlarmEvents").Single(e => e["Message"] == "unmatched");
             Assert.Equal(("127.0.0.8", "100", "SNMPTrapAlarm"), (unmatched["SourceName"], unmatched["Priority"], unmatched["Type"]));
+
+            // A trap whose history cannot be written stays queued and is stored on the next call.
+            ReceiveTrap.SNMPAlarms.Add(new SNMPAlarm { Source = "127.0.0.1", OID = "1.3.6.1.4.1.99.4", AlarmText = "while the database is away", State = "1", TimeOccurence = DateTime.Now });
+            SnmpManagementProcessor.GetDatabaseName = "NoSuchDB";
+            try { Assert.DoesNotContain(AlarmEvents("GetUpdatedAlarmEvents"), e => e["Message"] == "while the database is away"); }
+            finally { SnmpManagementProcessor.GetDatabaseName = "SNMPAlarmDB"; }
+            Assert.Contains(AlarmEvents("GetUpdatedAlarmEvents"), e => e["Message"] == "while the database is away");
         }
 
         [Fact]
