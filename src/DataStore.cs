@@ -39,7 +39,7 @@ namespace BRARETIA.SnmpToEws
                 var pv = FindOrCreateProcessorValue(processorName, "SNMPToEWS Processor");
                 var jss = new JavaScriptSerializer();
                 //if json value from database is null result_devices will be set to null
-                var result_devices = string.IsNullOrEmpty(pv.Value) ? null : jss.Deserialize<Devices>(Derypt(pv.Value));
+                var result_devices = string.IsNullOrEmpty(pv.Value) ? null : jss.Deserialize<Devices>(Decrypt(pv.Value));
                 InMemoryProcessorValues.PvDictItems.AddOrUpdate(processorName, result_devices, (key, val) => { return result_devices; });
             }
             // The ContainsKey check and AddOrUpdate are separate steps, so two threads can both
@@ -76,7 +76,7 @@ namespace BRARETIA.SnmpToEws
             var pv = FindOrCreateProcessorValue($"Friendly_{ewsServerId}", "SNMPToEWS Processor");
             var jss = new JavaScriptSerializer();
             if (!string.IsNullOrEmpty(pv.Value))
-                return jss.Deserialize<FriendlyNames>(Derypt(pv.Value));
+                return jss.Deserialize<FriendlyNames>(Decrypt(pv.Value));
             return null;
         }
         public void SaveFriendlyNames(FriendlyNames item, string ewsServerId)
@@ -111,11 +111,11 @@ namespace BRARETIA.SnmpToEws
         /// </summary>
         public static string Crypt(string text)
         {
-            // UTF-16 bytes are encrypted, so Derypt must decode with Encoding.Unicode to
+            // UTF-16 bytes are encrypted, so Decrypt must decode with Encoding.Unicode to
             // round-trip.
             return Convert.ToBase64String(ProtectedData.Protect(Encoding.Unicode.GetBytes(text), null, DataProtectionScope.LocalMachine));
         }
-        public static string Derypt(string text)
+        public static string Decrypt(string text)
         {
             return Encoding.Unicode.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), null, DataProtectionScope.LocalMachine));
         }

@@ -157,14 +157,14 @@ namespace BRARETIA.SNMPToEWS
             var item = FindOrCreateProcessorValue(processorName);
             var serializer = new JavaScriptSerializer();
             if (!String.IsNullOrEmpty(item.Value))
-                return serializer.Deserialize<Devices>(Derypt(item.Value));
+                return serializer.Deserialize<Devices>(Decrypt(item.Value));
             return null;
         }
         /// <summary>
         /// The value is Base64 of UTF-16 text protected with DPAPI at machine scope, so it only
         /// unprotects on the machine that protected it. Malformed Base64 throws FormatException.
         /// </summary>
-        public static string Derypt(string text)
+        public static string Decrypt(string text)
         {
             byte[] temp = Convert.FromBase64String(text);
             return Encoding.Unicode.GetString(ProtectedData.Unprotect(temp, null, DataProtectionScope.LocalMachine));
@@ -175,7 +175,7 @@ namespace BRARETIA.SNMPToEWS
             var item = FindOrCreateProcessorValue("Friendly_" + SnmpManagementProcessor.GetEwsServerDataAdapter.ServerId);
             var serializer = new JavaScriptSerializer();
             if (!String.IsNullOrEmpty(item.Value))
-                return serializer.Deserialize<FriendlyNames>(Derypt(item.Value));
+                return serializer.Deserialize<FriendlyNames>(Decrypt(item.Value));
             return null;
         }
 

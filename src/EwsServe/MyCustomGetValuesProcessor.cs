@@ -51,7 +51,7 @@ namespace BRARETIA.SNMPToEWS.EwsServe
                     var JsonSerializer = new JavaScriptSerializer();
                     // An empty stored value caches null for this server, so every item then
                     // returns Bad until SaveDevices stores real settings.
-                    var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : JsonSerializer.Deserialize<Devices>(Derypt(PvDetails.Value));
+                    var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : JsonSerializer.Deserialize<Devices>(Decrypt(PvDetails.Value));
                     InMemoryProcessorValues.PvDictItems.AddOrUpdate(DataAdapter.ServerId, PvDictItem, (key, val) => PvDictItem);
                     Logger.LogInfo("Created Dictionary for Server ID - " + DataAdapter.ServerId);
                 }
@@ -126,7 +126,7 @@ namespace BRARETIA.SNMPToEWS.EwsServe
         /// The result can only be decrypted on the machine that encrypted it, because LocalMachine
         /// scope is used. The text is UTF-16, to match Crypt.
         /// </summary>
-        public static string Derypt(string text)
+        public static string Decrypt(string text)
         {
             return System.Text.Encoding.Unicode.GetString(ProtectedData.Unprotect(
             Convert.FromBase64String(text),
@@ -157,7 +157,7 @@ namespace BRARETIA.SNMPToEWS.EwsServe
 
         /// <summary>
         /// Produces Base64 text of UTF-16 bytes, protected with LocalMachine scope, which is the
-        /// format Derypt reverses.
+        /// format Decrypt reverses.
         /// </summary>
         public static string Crypt(string text)
         {

@@ -30,7 +30,7 @@ namespace BRARETIA.SNMPToEWS.EwsServe
             var JsonSerializer = new JavaScriptSerializer();
             // Reads settings from the store on every write instead of the shared cache, so a write
             // always sees the last saved devices.
-            var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : JsonSerializer.Deserialize<Devices>(Derypt(PvDetails.Value));
+            var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : JsonSerializer.Deserialize<Devices>(Decrypt(PvDetails.Value));
             var container = item.Id.Split(Convert.ToChar("/"));
             // With no device settings the value is handled as an ordinary stored value, without
             // SNMP.
@@ -85,7 +85,7 @@ namespace BRARETIA.SNMPToEWS.EwsServe
             throw new COMException("Value could not be set over SNMP");
         }
 
-        public static string Derypt(string text)
+        public static string Decrypt(string text)
         {
             return System.Text.Encoding.Unicode.GetString(ProtectedData.Unprotect(
             Convert.FromBase64String(text),
