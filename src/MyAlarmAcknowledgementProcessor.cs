@@ -45,7 +45,7 @@ namespace BRARETIA.SNMPToEWS
                 }
                 foreach(AlarmEventsType al in AcknowledgeAlarm)
                 {
-                    newInstance.WriteEWSAlarm(al);
+                    database.WriteEWSAlarm(al);
                 }
             }
             catch (Exception ex)
@@ -60,9 +60,9 @@ namespace BRARETIA.SNMPToEWS
         /// Every "master" in the server connection string is replaced by the configured database
         /// name.
         /// </summary>
-        SetDatabase newInstance = new SetDatabase
+        SetDatabase database = new SetDatabase
         {
-            ConnectionString1 = SnmpManagementProcessor.GetConnectionString,
+            MasterConnectionString = SnmpManagementProcessor.GetConnectionString,
             ConnectionString = SnmpManagementProcessor.GetConnectionString.Replace("master", SnmpManagementProcessor.GetDatabaseName),
         };
 

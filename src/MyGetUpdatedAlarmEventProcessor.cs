@@ -31,10 +31,10 @@ namespace BRARETIA.SNMPToEWS
         private int serializeAlarm(List<SNMPAlarm> AlarmList)
         {
             int stored = 0;
-            SetDatabase newInstance = new SetDatabase
+            SetDatabase database = new SetDatabase
             {
                 ConnectionString = SnmpManagementProcessor.GetConnectionString.Replace("master", SnmpManagementProcessor.GetDatabaseName),
-                ConnectionString1 = SnmpManagementProcessor.GetConnectionString,
+                MasterConnectionString = SnmpManagementProcessor.GetConnectionString,
             };
             try
             {
@@ -51,7 +51,7 @@ namespace BRARETIA.SNMPToEWS
                     Priority = "100";
                     AlarmType = "SNMPTrapAlarm";
                     // WRITE TO DATABASE
-                    newInstance.WriteSNMPAlarm(alarm);
+                    database.WriteSNMPAlarm(alarm);
                     // IF THERE IS A DEFINED SOURCE, USE THAT
                     ServerIP = alarm.Source;
                     if (SnmpManagementProcessor.ReplaceSourceIP)
@@ -80,7 +80,7 @@ namespace BRARETIA.SNMPToEWS
                     {
                         // The database gets a new GUID per trap, while alarmEvents keeps one entry
                         // per source and OID.
-                        newInstance.WriteEWSAlarm(new AlarmEventsType 
+                        database.WriteEWSAlarm(new AlarmEventsType 
                             { Acknowledgeable = "1", 
                               SourceName = ServerName, 
                               State = alarm.State, 

@@ -9,14 +9,14 @@ namespace BRARETIA.SNMPToEWS
     public class SetDatabase
     {
         public String ConnectionString { get; set; }
-        public String ConnectionString1 { get; set; }
+        public String MasterConnectionString { get; set; }
 
         public void CreateDatabase()
         {
-            SQLCmd(ConnectionString1, CreateDB);
+            SQLCmd(MasterConnectionString, CreateDB);
             SQLCmd(ConnectionString, SNMPAlarmTable);
             SQLCmd(ConnectionString, EWSAlarmTable);
-            SQLCmd(ConnectionString, DropProcesurebeforeCreate);
+            SQLCmd(ConnectionString, DropProceduresBeforeCreate);
             SQLCmd(ConnectionString, CreateSetEWSAlarm);
             SQLCmd(ConnectionString, CreateSetSNMPAlarm);
             SQLCmd(ConnectionString, DeleteEwsAlarms);
@@ -27,14 +27,14 @@ namespace BRARETIA.SNMPToEWS
         {
             using (SqlConnection conn = new SqlConnection(ConnectionString))
             {
-                SqlCommand sqU = new SqlCommand();
-                sqU.CommandText = CreateCmd;
-                sqU.CommandType = CommandType.Text;
-                sqU.Connection = conn;
+                SqlCommand cmd = new SqlCommand();
+                cmd.CommandText = CreateCmd;
+                cmd.CommandType = CommandType.Text;
+                cmd.Connection = conn;
                 try
                 {
                     conn.Open();
-                    sqU.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     conn.Close();
                 }
                 catch (Exception ex) 
@@ -81,7 +81,7 @@ PRIMARY KEY CLUSTERED
 )WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, IGNORE_DUP_KEY = OFF, ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON) ON [PRIMARY]
 ) ON [PRIMARY]";
 
-        private string DropProcesurebeforeCreate = @"if (exists (select * from sys.objects where name = 'SetSNMPAlarm'))
+        private string DropProceduresBeforeCreate = @"if (exists (select * from sys.objects where name = 'SetSNMPAlarm'))
 drop proc SetSNMPAlarm
 if (exists (select * from sys.objects where name = 'SetEWSAlarm'))
 drop proc SetEWSAlarm

@@ -182,7 +182,7 @@ namespace BRARETIA.SNMPToEWS
 
             PopulatePeers();
 
-            InitaliseExternalDb();
+            InitialiseExternalDb();
 
             alarmThread = new Thread(ReceiveAlarms);
             try
@@ -688,12 +688,12 @@ namespace BRARETIA.SNMPToEWS
             }
         }
 
-        public void InitaliseExternalDb()
+        public void InitialiseExternalDb()
         {
             try
             {
                 SetDatabase Database = new SetDatabase();
-                Database.ConnectionString1 = this.ConnectionString;
+                Database.MasterConnectionString = this.ConnectionString;
                 // The target database connection string is built by replacing every "master" in
                 // the string. Any other occurrence of "master", such as in the user or password,
                 // is replaced as well.

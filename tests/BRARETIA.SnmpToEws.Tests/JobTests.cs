@@ -184,7 +184,7 @@ namespace BRARETIA.SnmpToEws.Tests
             database.WriteEWSAlarm(new AlarmEventsType { SourceName = "history", Message = "old", State = "1", Acknowledgeable = "1", Priority = "1", Type = "t", TimeStampOccurrence = DateTime.Now.AddDays(-400), TimeStampTransition = DateTime.Now });
             database.WriteEWSAlarm(new AlarmEventsType { SourceName = "history", Message = "new", State = "1", Acknowledgeable = "1", Priority = "1", Type = "t", TimeStampOccurrence = DateTime.Now.AddDays(-300), TimeStampTransition = DateTime.Now });
 
-            f.Processor.InitaliseExternalDb();
+            f.Processor.InitialiseExternalDb();
             Assert.Equal(new[] { "new" }, Rows("SNMPAlarm").Where(r => (string)r["SourceIP"] == "127.0.0.1" && new[] { "old", "new" }.Contains((string)r["OID"])).Select(r => (string)r["AlarmText"]));
             Assert.Equal(new[] { "new" }, Rows("EWSAlarm").Where(r => (string)r["SourceName"] == "history").Select(r => (string)r["Message"]));
         }
