@@ -166,8 +166,7 @@ namespace BRARETIA.SNMPToEWS
         /// </summary>
         public static string Decrypt(string text)
         {
-            byte[] temp = Convert.FromBase64String(text);
-            return Encoding.Unicode.GetString(ProtectedData.Unprotect(temp, null, DataProtectionScope.LocalMachine));
+            return Encoding.Unicode.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), null, DataProtectionScope.LocalMachine));
         }
         public FriendlyNames GetFriendlyNames()
         {

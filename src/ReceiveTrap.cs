@@ -61,13 +61,13 @@ namespace BRARETIA.SNMPToEWS
                                 SnmpV1TrapPacket pkt = new SnmpV1TrapPacket();
                                 pkt.decode(indata, inlen);
                                 string ipAddress = pkt.Pdu.AgentAddress.ToString();
-                                foreach (Vb var in pkt.Pdu.VbList)
+                                foreach (Vb vb in pkt.Pdu.VbList)
                                 {
                                     lock (SNMPAlarms) SNMPAlarms.Add(new SNMPAlarm
                                     {
                                         Source = ipAddress,
-                                        OID = var.Oid.ToString(),
-                                        AlarmText = var.Value.ToString(),
+                                        OID = vb.Oid.ToString(),
+                                        AlarmText = vb.Value.ToString(),
                                         State = "1",
                                         TimeOccurence = DateTime.Now
                                     });
@@ -84,7 +84,7 @@ namespace BRARETIA.SNMPToEWS
                                 else
                                 {
                                     DateTime timeOccurence = DateTime.Now;
-                                    foreach (Vb var in pkt.Pdu.VbList)
+                                    foreach (Vb vb in pkt.Pdu.VbList)
                                     {
                                         string ipAddress = peer.ToString();
 
@@ -96,15 +96,15 @@ namespace BRARETIA.SNMPToEWS
                                         lock (SNMPAlarms) SNMPAlarms.Add(new SNMPAlarm
                                         {
                                             Source = ipAddress,
-                                            OID = var.Oid.ToString(),
-                                            AlarmText = var.Value.ToString(),
+                                            OID = vb.Oid.ToString(),
+                                            AlarmText = vb.Value.ToString(),
                                             State = "1",
                                             TimeOccurence = timeOccurence
                                         });
                                     }
                                 }
                             }
-                            else if (ver == 3)
+                            else if (ver == (int)SnmpVersion.Ver3)
                             {
                                 // Create packet instance indicating that it's a Trap message
                                 SnmpV3Packet pkt = new SnmpV3Packet();
@@ -116,22 +116,22 @@ namespace BRARETIA.SNMPToEWS
                                 }
                                 else
                                 {
-                                    USMPeer peer2 = DataStore.FindPeer(usm.EngineId, usm.SecurityName, peers);
-                                    if (peer2 == null)
+                                    USMPeer usmPeer = DataStore.FindPeer(usm.EngineId, usm.SecurityName, peers);
+                                    if (usmPeer == null)
                                     {
                                         Logger.LogError("SNMP packet from unknown peer.");
                                     }
                                     else
                                     {
-                                        pkt.USM.Authentication = peer2.AuthenticationType;
-                                        pkt.USM.Privacy = peer2.PrivacyType;
-                                        if (peer2.PrivacyType != 0)
+                                        pkt.USM.Authentication = usmPeer.AuthenticationType;
+                                        pkt.USM.Privacy = usmPeer.PrivacyType;
+                                        if (usmPeer.PrivacyType != PrivacyProtocols.None)
                                         {
-                                            pkt.USM.PrivacySecret.Set(peer2.PrivacySecret);
+                                            pkt.USM.PrivacySecret.Set(usmPeer.PrivacySecret);
                                         }
-                                        if (peer2.AuthenticationType != 0)
+                                        if (usmPeer.AuthenticationType != AuthenticationDigests.None)
                                         {
-                                            pkt.USM.AuthenticationSecret.Set(peer2.AuthenticationSecret);
+                                            pkt.USM.AuthenticationSecret.Set(usmPeer.AuthenticationSecret);
                                         }
                                         pkt.decode(indata, inlen);
                                         if (pkt.Pdu.Type != PduType.V2Trap)
@@ -148,13 +148,13 @@ namespace BRARETIA.SNMPToEWS
                                                 ipAddress = ipAddress.Split(':').First();
                                             }
 
-                                            foreach (Vb var2 in pkt.Pdu.VbList)
+                                            foreach (Vb vb in pkt.Pdu.VbList)
                                             {
                                                 lock (SNMPAlarms) SNMPAlarms.Add(new SNMPAlarm
                                                 {
                                                     Source = ipAddress,
-                                                    OID = var2.Oid.ToString(),
-                                                    AlarmText = var2.Value.ToString(),
+                                                    OID = vb.Oid.ToString(),
+                                                    AlarmText = vb.Value.ToString(),
                                                     State = "1",
                                                     TimeOccurence = timeOccurence
                                                 });

@@ -35,13 +35,13 @@ namespace BRARETIA.SNMPToEWS
         /// Rebuilds the source list from a CSV file. Every row becomes one SourceObject, and the
         /// server and OID lists stay parallel, one entry per row, duplicates included.
         /// </summary>
-        public static void getSourceObjectList(string xlsfilePath)
+        public static void getSourceObjectList(string csvFilePath)
         {
             List<SourceObject> Sources = new List<SourceObject>();
             List<string> OIDS = new List<string>();
             List<string> SERVERS = new List<string>();
 
-            DataTable dt = ReadCSV.OpenCSV(xlsfilePath);
+            DataTable dt = ReadCSV.OpenCSV(csvFilePath);
 
             foreach (DataRow drow in dt.Rows)
             {
@@ -90,18 +90,18 @@ namespace BRARETIA.SNMPToEWS
             List<string> OIDS = new List<string>();
             List<string> SERVERS = new List<string>();
 
-            foreach (DeviceJson drow in devices.DevicesJson)
+            foreach (DeviceJson device in devices.DevicesJson)
             {
-                if (drow.OIDS != null)
+                if (device.OIDS != null)
                 {
-                    foreach (DeviceOidsJson doids in drow.OIDS)
+                    foreach (DeviceOidsJson doids in device.OIDS)
                     {
                         Sources.Add(new SourceObject()
                         {
-                            DeviceName = drow.SourceName,
+                            DeviceName = device.SourceName,
                             OID = doids.OID,
                             ValueType = doids.ValueType,
-                            ServerIP = drow.IP,
+                            ServerIP = device.IP,
                             Version = doids.Version.ToString() ?? "2",
                             User = doids.User,
                             AuthPass = doids.AuthPass,
@@ -113,7 +113,7 @@ namespace BRARETIA.SNMPToEWS
                             FriendlyName = doids.FriendlyName,
                             DeviceFriendlyName = doids.DeviceFriendlyName,
                         });
-                        SERVERS.Add(drow.IP);
+                        SERVERS.Add(device.IP);
                         OIDS.Add(doids.OID);
                     }
                 }

@@ -298,7 +298,7 @@ namespace BRARETIA.SNMPToEWS
                 if (dItem == null&&dj.OIDS.Count>0)
                 {
                     
-                    EwsServerAdaptor.AddAlarmItem(alarmAltId, "SNMP Device @ " + dj.FriendlyName + " [" + dj.IP + "] Offline Alarm - " + EwsServerAdaptor.ServerId, "Failed to communicate to snmp device [" + dj.IP + "]", (EwsValueItem)null, AlarmTransitionModel.ActiveUnlatched, (EwsContainerItem)null);
+                    EwsServerAdaptor.AddAlarmItem(alarmAltId, "SNMP Device @ " + dj.FriendlyName + " [" + dj.IP + "] Offline Alarm - " + EwsServerAdaptor.ServerId, "Failed to communicate to snmp device [" + dj.IP + "]", null, AlarmTransitionModel.ActiveUnlatched, null);
                     dItem = EwsServerAdaptor.AlarmItems.FirstOrDefault(a => a.AlternateId == alarmAltId);
                 }
 
@@ -500,12 +500,12 @@ namespace BRARETIA.SNMPToEWS
                     }
                     else
                     {
-                        foreach (DeviceJson Exisitingdev in devs.DevicesJson)
+                        foreach (DeviceJson existingDev in devs.DevicesJson)
                         {
-                            if (Exisitingdev.IP == oid.ServerIP)
+                            if (existingDev.IP == oid.ServerIP)
                             {
-                                var ExistingOid = Exisitingdev.OIDS.FirstOrDefault(id => id.OID == oid.OID);
-                                Exisitingdev.FriendlyName = oid.DeviceName;
+                                var ExistingOid = existingDev.OIDS.FirstOrDefault(id => id.OID == oid.OID);
+                                existingDev.FriendlyName = oid.DeviceName;
                                 if (ExistingOid == null)
                                 {
                                     DeviceOidsJson doids = new DeviceOidsJson();
@@ -523,12 +523,12 @@ namespace BRARETIA.SNMPToEWS
                                     doids.User = oid.User;
                                     doids.FriendlyName = oid.FriendlyName;
                                     doids.DeviceFriendlyName = oid.DeviceFriendlyName;
-                                    Exisitingdev.OIDS.Add(doids);
+                                    existingDev.OIDS.Add(doids);
                                 }
                                 // After each merge, OIDs that no longer appear in the source list
                                 // for this IP are removed, so the stored device mirrors the
                                 // current object list.
-                                CheckRemoveOid(Exisitingdev);
+                                CheckRemoveOid(existingDev);
                             }
                         }
 
@@ -537,20 +537,20 @@ namespace BRARETIA.SNMPToEWS
             }
             SaveDevices(devs, EwsServerAdaptor.ServerId);
         }
-        public void CheckRemoveOid(DeviceJson Exisitingdev)
+        public void CheckRemoveOid(DeviceJson existingDev)
         {
             try
             {
                 SNMPPolling.SourceList.TryGetValue(EwsServerAdaptor.ServerId, out var sourceList);
                 // OIDs are matched by IP within the current server's source list. If the server
                 // has no entry, sourceListOids is null and nothing is removed.
-                var sourceListOids = sourceList?.Where(x => x.ServerIP == Exisitingdev.IP).Select(x => x.OID);
+                var sourceListOids = sourceList?.Where(x => x.ServerIP == existingDev.IP).Select(x => x.OID);
                 if (sourceListOids != null)
                 {
-                    var removeOids = Exisitingdev.OIDS.Where(x => !sourceListOids.Contains(x.OID)).ToList();
+                    var removeOids = existingDev.OIDS.Where(x => !sourceListOids.Contains(x.OID)).ToList();
                     foreach (var oid in removeOids)
                     {
-                        Exisitingdev.OIDS.Remove(oid);
+                        existingDev.OIDS.Remove(oid);
                     }
                 }
             }

@@ -48,10 +48,10 @@ namespace BRARETIA.SNMPToEWS.EwsServe
                 if (!InMemoryProcessorValues.PvDictItems.ContainsKey(DataAdapter.ServerId))
                 {
                     var PvDetails = ProcessorValueSource.Items.FirstOrDefault(x => x.Key == DataAdapter.ServerId);
-                    var JsonSerializer = new JavaScriptSerializer();
+                    var serializer = new JavaScriptSerializer();
                     // An empty stored value caches null for this server, so every item then
                     // returns Bad until SaveDevices stores real settings.
-                    var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : JsonSerializer.Deserialize<Devices>(Decrypt(PvDetails.Value));
+                    var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : serializer.Deserialize<Devices>(Decrypt(PvDetails.Value));
                     InMemoryProcessorValues.PvDictItems.AddOrUpdate(DataAdapter.ServerId, PvDictItem, (key, val) => PvDictItem);
                     Logger.LogInfo("Created Dictionary for Server ID - " + DataAdapter.ServerId);
                 }
@@ -71,7 +71,7 @@ namespace BRARETIA.SNMPToEWS.EwsServe
             {
                 Logger.LogDebug(Mongoose.Common.LogCategory.Processor, $"Retrieve OID Result operation - {item}");
                 Vb returnvb = new Vb();
-                var container = item.Split(Convert.ToChar("/"));
+                var container = item.Split('/');
                 var DeviceItem = pvDevices != null ? pvDevices.DevicesJson.FirstOrDefault(device => device.IP == container[0]) : null;
                 var Version2Oids = DeviceItem != null ? DeviceItem.OIDS.Where(x => x.Version == 2).ToList() : null;
                 var Version3Oids = DeviceItem != null ? DeviceItem.OIDS.Where(x => x.Version == 3).ToList() : null;

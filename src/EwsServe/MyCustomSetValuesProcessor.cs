@@ -27,15 +27,14 @@ namespace BRARETIA.SNMPToEWS.EwsServe
         {
             Logger.LogDebug(Mongoose.Common.LogCategory.Testing, "Just entered the custom set value code");
             var PvDetails = ProcessorValueSource.Items.FirstOrDefault(x => x.Key == DataAdapter.ServerId);
-            var JsonSerializer = new JavaScriptSerializer();
+            var serializer = new JavaScriptSerializer();
             // Reads settings from the store on every write instead of the shared cache, so a write
             // always sees the last saved devices.
-            var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : JsonSerializer.Deserialize<Devices>(Decrypt(PvDetails.Value));
-            var container = item.Id.Split(Convert.ToChar("/"));
+            var PvDictItem = string.IsNullOrEmpty(PvDetails.Value) ? null : serializer.Deserialize<Devices>(Decrypt(PvDetails.Value));
+            var container = item.Id.Split('/');
             // With no device settings the value is handled as an ordinary stored value, without
             // SNMP.
             if (PvDictItem == null) { return base.SetValue(item); }
-            var modbusAddress = DataAdapter.ValueItems.FirstOrDefault(x => x.AlternateId == item.Id);
             var DeviceItem = PvDictItem.DevicesJson.FirstOrDefault(x => x.IP == container[0]);
             if (DeviceItem != null)
             {
