@@ -80,8 +80,8 @@ namespace BRARETIA.SNMPToEWS.EwsServe
                 if (!Version3DevicesItems.ContainsKey(container[0]) && Version3Oids?.Count > 0)
                 {
                     Logger.LogDebug(Mongoose.Common.LogCategory.Processor, $"Fecthing version 3 device OIDS");
-                    var port = container[0];
-                    var result = SNMPPolling.SNMP_ServerParaSingleV3(port, Version3Oids);
+                    var ip = container[0];
+                    var result = SNMPPolling.SNMP_ServerParaSingleV3(ip, Version3Oids);
                     // The offline flag is persisted right away, so every poll that reaches this
                     // point re-encrypts and saves the whole device list.
                     DeviceItem.DeviceOffline = result == null;
@@ -91,8 +91,8 @@ namespace BRARETIA.SNMPToEWS.EwsServe
                 if (!Version2DevicesItems.ContainsKey(container[0]) && Version2Oids?.Count > 0)
                 {
                     Logger.LogDebug(Mongoose.Common.LogCategory.Processor, $"Fetching version 2 device OIDS");
-                    var port = container[0];
-                    var result = SNMPPolling.SNMP_ServerParaSingle(port, Version2Oids);
+                    var ip = container[0];
+                    var result = SNMPPolling.SNMP_ServerParaSingle(ip, Version2Oids);
                     DeviceItem.DeviceOffline = result == null;
                     SaveDevices(pvDevices);
                     Version2DevicesItems.AddOrUpdate(container[0], result, (key, val) => result);
@@ -106,15 +106,15 @@ namespace BRARETIA.SNMPToEWS.EwsServe
                 {
                     Version2DevicesItems.TryGetValue(container[0], out List<SnmpV2Packet> PvSnmpResult);
                     if (PvSnmpResult == null) { return null; }
-                    SnmpV2Packet SoidWalkResult = PvSnmpResult?.FirstOrDefault(x => x.Pdu.VbList.ContainsOid(new Oid(container[1])));
-                    returnvb = SoidWalkResult?.Pdu.VbList.FirstOrDefault(x => x.Oid.ToString() == container[1]);
+                    SnmpV2Packet packet = PvSnmpResult?.FirstOrDefault(x => x.Pdu.VbList.ContainsOid(new Oid(container[1])));
+                    returnvb = packet?.Pdu.VbList.FirstOrDefault(x => x.Oid.ToString() == container[1]);
                 }
                 else if (Version3Oid != null)
                 {
                     Version3DevicesItems.TryGetValue(container[0], out List<SnmpV3Packet> PvSnmpResult);
                     if (PvSnmpResult == null) { return null; }
-                    SnmpV3Packet SoidWalkResult = PvSnmpResult?.FirstOrDefault(x => x.Pdu.VbList.ContainsOid(new Oid(container[1])));
-                    returnvb = SoidWalkResult?.Pdu.VbList.FirstOrDefault(x => x.Oid.ToString() == container[1]);
+                    SnmpV3Packet packet = PvSnmpResult?.FirstOrDefault(x => x.Pdu.VbList.ContainsOid(new Oid(container[1])));
+                    returnvb = packet?.Pdu.VbList.FirstOrDefault(x => x.Oid.ToString() == container[1]);
                 }
                 Logger.LogDebug(Mongoose.Common.LogCategory.Processor, $"Returning OID result - {returnvb?.Oid} :: {returnvb?.Value}");
                 return returnvb;
